@@ -1,0 +1,143 @@
+namespace LT_Spelling_1
+{
+    partial class Ribbon1 : Microsoft.Office.Tools.Ribbon.RibbonBase
+    {
+        private System.ComponentModel.IContainer components = null;
+
+        public Ribbon1()
+            : base(Globals.Factory.GetRibbonFactory())
+        {
+            InitializeComponent();
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.tab1 = this.Factory.CreateRibbonTab();
+            this.group1 = this.Factory.CreateRibbonGroup();
+            this.button1 = this.Factory.CreateRibbonButton();
+            this.buttonSettings = this.Factory.CreateRibbonButton();
+            this.buttonLicense = this.Factory.CreateRibbonButton();
+            this.boxLicenseHelp = this.Factory.CreateRibbonBox();
+            this.buttonHelp = this.Factory.CreateRibbonButton();
+            this.dropDownMode = this.Factory.CreateRibbonDropDown();
+            this.modeItemOff = this.Factory.CreateRibbonDropDownItem();
+            this.modeItemHybrid = this.Factory.CreateRibbonDropDownItem();
+            this.modeItemAi = this.Factory.CreateRibbonDropDownItem();
+            this.tab1.SuspendLayout();
+            this.group1.SuspendLayout();
+            this.SuspendLayout();
+            //
+            // tab1
+            //
+            this.tab1.ControlId.ControlIdType = Microsoft.Office.Tools.Ribbon.RibbonControlIdType.Office;
+            this.tab1.ControlId.OfficeId = "TabHome";
+            this.tab1.Groups.Add(this.group1);
+            this.tab1.Label = "TabHome";
+            this.tab1.Name = "tab1";
+            //
+            // group1
+            //
+            this.group1.Items.Add(this.button1);
+            this.group1.Items.Add(this.buttonSettings);
+            this.group1.Items.Add(this.boxLicenseHelp);
+            this.group1.Items.Add(this.dropDownMode);
+            this.group1.Label = "Spelling";
+            this.group1.Name = "group1";
+            //
+            // button1
+            //
+            this.button1.ControlSize = Microsoft.Office.Core.RibbonControlSize.RibbonControlSizeLarge;
+            this.button1.Label = "Tikrinti LT";
+            this.button1.Name = "button1";
+            this.button1.OfficeImageId = "Spelling";
+            this.button1.ShowImage = true;
+            this.button1.Click += new Microsoft.Office.Tools.Ribbon.RibbonControlEventHandler(this.button1_Click_1);
+            //
+            // buttonSettings
+            //
+            this.buttonSettings.ControlSize = Microsoft.Office.Core.RibbonControlSize.RibbonControlSizeRegular;
+            this.buttonSettings.Label = "Nustatymai";
+            this.buttonSettings.Name = "buttonSettings";
+            this.buttonSettings.ScreenTip = "AI nustatymai (OpenAI / Claude)";
+            this.buttonSettings.ShowImage = false;
+            this.buttonSettings.Click += new Microsoft.Office.Tools.Ribbon.RibbonControlEventHandler(this.buttonSettings_Click);
+            //
+            // buttonLicense
+            //
+            this.buttonLicense.ControlSize = Microsoft.Office.Core.RibbonControlSize.RibbonControlSizeRegular;
+            this.buttonLicense.Label = "Licencija";
+            this.buttonLicense.Name = "buttonLicense";
+            this.buttonLicense.ScreenTip = "Bandomojo laikotarpio / licencijos būsena";
+            this.buttonLicense.ShowImage = false;
+            this.buttonLicense.Click += new Microsoft.Office.Tools.Ribbon.RibbonControlEventHandler(this.buttonLicense_Click);
+            //
+            // boxLicenseHelp
+            //
+            this.boxLicenseHelp.BoxStyle = Microsoft.Office.Tools.Ribbon.RibbonBoxStyle.Horizontal;
+            this.boxLicenseHelp.Items.Add(this.buttonLicense);
+            this.boxLicenseHelp.Items.Add(this.buttonHelp);
+            this.boxLicenseHelp.Name = "boxLicenseHelp";
+            //
+            // buttonHelp
+            //
+            this.buttonHelp.ControlSize = Microsoft.Office.Core.RibbonControlSize.RibbonControlSizeRegular;
+            this.buttonHelp.Label = "Pagalba";
+            this.buttonHelp.Name = "buttonHelp";
+            this.buttonHelp.ScreenTip = "Naudojimo ir diegimo pagalba (svetainėje)";
+            this.buttonHelp.ShowImage = false;
+            this.buttonHelp.Click += new Microsoft.Office.Tools.Ribbon.RibbonControlEventHandler(this.buttonHelp_Click);
+            //
+            // dropDownMode
+            //
+            this.dropDownMode.Items.Add(this.modeItemOff);
+            this.dropDownMode.Items.Add(this.modeItemHybrid);
+            this.dropDownMode.Items.Add(this.modeItemAi);
+            this.dropDownMode.Label = "Režimas";
+            this.dropDownMode.Name = "dropDownMode";
+            this.dropDownMode.ShowLabel = false;
+            this.dropDownMode.ScreenTip = "Tikrinimo režimas: lokalus, hibridinis (lokalus + OpenAI abejotiniems atvejams) arba tik OpenAI";
+            this.dropDownMode.SelectionChanged += new Microsoft.Office.Tools.Ribbon.RibbonControlEventHandler(this.dropDownMode_SelectionChanged);
+            //
+            // modeItemOff
+            //
+            this.modeItemOff.Label = "Lokalus (be AI)";
+            //
+            // modeItemHybrid
+            //
+            this.modeItemHybrid.Label = "Hibridinis";
+            //
+            // modeItemAi
+            //
+            this.modeItemAi.Label = "Tik AI";
+            //
+            // Ribbon1
+            //
+            this.Name = "Ribbon1";
+            this.RibbonType = "Microsoft.Word.Document";
+            this.Tabs.Add(this.tab1);
+            this.Load += new Microsoft.Office.Tools.Ribbon.RibbonUIEventHandler(this.Ribbon1_Load);
+            this.tab1.ResumeLayout(false);
+            this.tab1.PerformLayout();
+            this.group1.ResumeLayout(false);
+            this.group1.PerformLayout();
+            this.ResumeLayout(false);
+        }
+
+        internal Microsoft.Office.Tools.Ribbon.RibbonTab tab1;
+        internal Microsoft.Office.Tools.Ribbon.RibbonGroup group1;
+        internal Microsoft.Office.Tools.Ribbon.RibbonBox boxLicenseHelp;
+        internal Microsoft.Office.Tools.Ribbon.RibbonDropDown dropDownMode;
+        internal Microsoft.Office.Tools.Ribbon.RibbonDropDownItem modeItemOff;
+        internal Microsoft.Office.Tools.Ribbon.RibbonDropDownItem modeItemHybrid;
+        internal Microsoft.Office.Tools.Ribbon.RibbonDropDownItem modeItemAi;
+    }
+}
