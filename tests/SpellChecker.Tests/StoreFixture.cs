@@ -1,0 +1,37 @@
+using System;
+using System.IO;
+using Microsoft.Win32;
+using SpellChecker.Licensing;
+using Xunit;
+
+namespace SpellChecker.Tests
+{
+    /// <summary>Tests that touch TrialStore's or UiText's statics run one at a time.</summary>
+    [CollectionDefinition("Stores", DisableParallelization = true)]
+    public class StoresCollection { }
+
+    /// <summary>Points TrialStore and UiText at a fresh temporary folder and registry key.</summary>
+    public abstract class StoreTestBase : IDisposable
+    {
+        protected readonly string Dir = Path.GetDirectoryName(TestData.TempPath("x"));
+        protected readonly string Key = @"Software\LT-Spelling-1-Tests\" + Guid.NewGuid().ToString("N");
+        protected DateTime Now = new DateTime(2030, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+
+        protected StoreTestBase()
+        {
+            TrialStore.PathOverride = Path.Combine(Dir, "roaming.dat");
+            TrialStore.LocalPathOverride = Path.Combine(Dir, "local.dat");
+            TrialStore.RegistryKeyOverride = Key + @"\Trial";
+            TrialStore.UtcNowOverride = () => Now;
+            UiText.RegistryPathOverride = Key;
+            UiText.Reload();
+        }
+
+        public void Dispose()
+        {
+            TrialStore.UtcNowOverride = null;
+            Registry.CurrentUser.DeleteSubKeyTree(Key, false);
+            Directory.Delete(Dir, true);
+        }
+    }
+}
