@@ -1,44 +1,47 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using LT_Spelling_1;
-using Microsoft.Win32;
 using SpellChecker.Ai;
 using SpellChecker.Licensing;
 using Xunit;
 
 namespace SpellChecker.Tests
 {
-    /// <summary>Points the stores the forms read at a fresh temporary folder and registry key.</summary>
-    public abstract class FormsTestBase : IDisposable
+    /// <summary>AiTestBase's places and stand-in, with the trial store, device ID and licence server there too.</summary>
+    public abstract class FormsTestBase : AiTestBase, IDisposable
     {
-        protected readonly string Dir = Path.Combine(Path.GetTempPath(), "ltsp-forms-" + Guid.NewGuid().ToString("N"));
-        protected readonly string Key = @"Software\LT-Spelling-1-Tests\" + Guid.NewGuid().ToString("N");
         protected DateTime Now = new DateTime(2030, 1, 1, 12, 0, 0, DateTimeKind.Utc);
 
         protected FormsTestBase()
         {
             TrialStore.PathOverride = Path.Combine(Dir, "roaming.dat");
             TrialStore.LocalPathOverride = Path.Combine(Dir, "local.dat");
-            TrialStore.RegistryKeyOverride = Key + @"\Trial";
+            TrialStore.RegistryKeyOverride = RegKey + @"\Trial";
             TrialStore.UtcNowOverride = () => Now;
             TrialStore.Reload();
-            AiSettingsStore.PathOverride = Path.Combine(Dir, "ai.json");
-            AiSettingsStore.RegistryKeyOverride = Key + @"\Ai";
-            AiSettingsStore.Reload();
-            UiText.RegistryPathOverride = Key;
-            UiText.Reload();
             // DeviceId is internal to the library; its override is reached by name.
             typeof(TrialStore).Assembly.GetType("SpellChecker.Licensing.DeviceId")
-                .GetProperty("RegistryPathOverride").SetValue(null, Key);
+                .GetProperty("RegistryPathOverride").SetValue(null, RegKey);
+            LicenseActivationClient.EndpointOverride = Url + "api/activate";
         }
 
-        public void Dispose()
+        void IDisposable.Dispose()
         {
             TrialStore.UtcNowOverride = null;
-            Registry.CurrentUser.DeleteSubKeyTree(Key, false);
-            if (Directory.Exists(Dir)) Directory.Delete(Dir, true);
+            LicenseActivationClient.EndpointOverride = null;
+            Dispose();
+        }
+
+        /// <summary>
+        /// Runs a form's async handler off the test thread: Mono gives a thread that builds a form
+        /// a WinForms context, which no message loop pumps here, so awaiting there would hang.
+        /// </summary>
+        protected static void Run(Func<Task> handler)
+        {
+            Assert.True(Task.Run(handler).Wait(30000));
         }
     }
 
@@ -114,29 +117,50 @@ namespace SpellChecker.Tests
                 Assert.Equal("Raktas neįrašytas", form.lblStoredKey.Text);
             }
         }
+
+        [Fact]
+        public void KeyCheckShowsTheStandInsError()
+        {
+            using (var form = new SettingsForm())
+            {
+                form.cmbProvider.SelectedIndex = (int)AiProvider.Gemini;
+                form.txtApiKey.Text = "wrong-key";
+                Run(form.CheckKeyAsync);
+                Assert.Equal("Gemini rejected the request: API key not valid. Please pass a valid API key.", form.lblValidation.Text);
+            }
+        }
     }
 
     [Collection("Stores")]
     public class LicenseFormTests : FormsTestBase
     {
         [Fact]
-        public async Task RefusesMalformedAndBadlySignedKeys()
+        public void RefusesMalformedAndBadlySignedKeys()
         {
             Now = Now.AddDays(3);
             using (var form = new LicenseForm())
             {
                 Assert.EndsWith("Days left: 11", form.lblStatus.Text);
                 form.txtKey.Text = "LTSP1-garbage";
-                await form.ActivateAsync();
+                Run(form.ActivateAsync);
                 Assert.Equal("Invalid licence key format.", form.lblError.Text);
 
                 string payload = LicenseCodec.BuildPayload("Test", Now, null);
                 form.txtKey.Text = LicenseCodec.Encode(Encoding.UTF8.GetBytes(payload), new byte[256]);
-                await form.ActivateAsync();
+                Run(form.ActivateAsync);
                 Assert.Equal("The licence key is not valid (bad signature).", form.lblError.Text);
             }
             Assert.False(TrialStore.IsLicensed);
             Assert.Equal("", TrialStore.LicenseKeyText);
+        }
+
+        [Fact]
+        public async Task LicenceStandInRefusesActivation()
+        {
+            var result = await LicenseActivationClient.TryActivateAsync("LTSP1-AAEC.AwQ=", CancellationToken.None);
+
+            Assert.False(result.Allowed);
+            Assert.Equal("The licence key is already activated on the allowed number of computers.", result.Error);
         }
     }
 }
