@@ -29,7 +29,10 @@ namespace SpellChecker
         Coordination,
         Apposition,
         Adverbial,
-        RelativeClause
+        RelativeClause,
+        PreObjectQuestionRole,
+        NumeralModifier,
+        Possessive
     }
 
     /// <summary>

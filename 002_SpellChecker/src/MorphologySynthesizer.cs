@@ -663,7 +663,7 @@ namespace SpellChecker
         /// Subject pronouns map to person codes 1, 2, 4 and 5; the spellings without diacritics are
         /// accepted too. Any other word falls back to its own person, or 3 when that is 0 or less.
         /// </summary>
-        private static int ResolveSubjectPerson(WordMetadata subject)
+        internal static int ResolveSubjectPerson(WordMetadata subject)
         {
             if (subject == null)
             {

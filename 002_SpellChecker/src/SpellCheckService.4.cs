@@ -214,7 +214,7 @@ namespace SpellChecker
                 // Third-person subject that does not agree: tolerated with a low score when an
                 // implicit subject is allowed, unless that subject stands directly before the
                 // verb, where a mismatch is taken as a real error.
-                if (subjectAnalysis != null && ResolveSubjectPerson(subjectAnalysis) == 3 &&
+                if (subjectAnalysis != null && MorphologySynthesizer.ResolveSubjectPerson(subjectAnalysis) == 3 &&
                     AllowsImplicitSubject(current, node, graph) &&
                     !IsImmediatelyPrecedingCanonicalSubject(subject, node))
                 {
