@@ -645,7 +645,7 @@ namespace SpellChecker
             return false;
         }
 
-        private static bool MatchesAdjToNoun(WordMetadata adjective, WordMetadata noun)
+        internal static bool MatchesAdjToNoun(WordMetadata adjective, WordMetadata noun)
         {
             if (adjective == null || noun == null)
             {

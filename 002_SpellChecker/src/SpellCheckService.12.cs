@@ -456,7 +456,7 @@ namespace SpellChecker
                         IsCoordinatedSubjectPluralAgreement(subject, graph, c, s);
 
                     if (AdjectiveMatchesNoun(c, s, allowRelaxedGenderForCode: true, allowUnknownSlot: true) ||
-                        AgreesInCaseGenderNumber(c, s) ||
+                        MorphologySynthesizer.MatchesAdjToNoun(c, s) ||
                         pairwiseCollectiveNotionalPluralAgreement ||
                         groupedCoordinatedPluralAgreement)
                     {

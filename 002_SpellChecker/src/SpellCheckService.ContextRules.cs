@@ -697,7 +697,7 @@ namespace SpellChecker
                 if (nouns.Count == 0)
                 {
                     nouns = p.Analyses.Where(IsNounLike)
-                        .OrderByDescending(a => GetCaseQuestionCollection(a).Count)
+                        .OrderByDescending(a => a.Klausimai?.Count ?? 0)
                         .ToList();
                 }
 

@@ -224,7 +224,7 @@ namespace SpellChecker
             if (current == null || node == null || graph == null)
                 return false;
 
-            if (!IsSubstantivizedParticipleLike(current))
+            if (!IsSubstantivizedParticipleNounLike(current))
                 return false;
 
             // If this exact participle already has an outgoing modifier/predicate-complement
