@@ -14,9 +14,9 @@ namespace SpellChecker.Tests
     {
         private static SpellCheckService NewService()
         {
-            string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
-            DictionaryRuntime runtime = DictionaryRuntime.Build(DictionaryBinaryReader.Load(Path.Combine(dir, "dictionary.bin")));
-            var words = WordFreqTextLoader.LoadFromTextFileValidated(Path.Combine(dir, "wordfreq.txt"), 1, runtime);
+            string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data");
+            DictionaryRuntime runtime = DictionaryRuntime.Build(DictionaryBinaryReader.Load(Path.Combine(dir, "dict.bin")));
+            var words = WordFreqTextLoader.LoadFromTextFileValidated(Path.Combine(dir, "lt_freq.txt"), 1, runtime);
             return new SpellCheckService(new SuggestionIndex(words), runtime);
         }
 
