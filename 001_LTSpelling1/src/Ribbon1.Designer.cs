@@ -134,6 +134,10 @@ namespace LT_Spelling_1
 
         internal Microsoft.Office.Tools.Ribbon.RibbonTab tab1;
         internal Microsoft.Office.Tools.Ribbon.RibbonGroup group1;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton button1;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton buttonSettings;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton buttonLicense;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton buttonHelp;
         internal Microsoft.Office.Tools.Ribbon.RibbonBox boxLicenseHelp;
         internal Microsoft.Office.Tools.Ribbon.RibbonDropDown dropDownMode;
         internal Microsoft.Office.Tools.Ribbon.RibbonDropDownItem modeItemOff;

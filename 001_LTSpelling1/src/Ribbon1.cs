@@ -1048,7 +1048,7 @@ namespace LT_Spelling_1
                             response = Globals.ThisAddIn.SpellService.CheckWord(
                                 issue.WrongWord, maxSuggestions: 8,
                                 isFirstInSentence: issue.IsFirstInSentence,
-                                isSoftCapitalized: issue.IsSoftCapitalized,
+                                softCapital: issue.IsSoftCapitalized,
                                 isWithinQuote: issue.IsWithinQuote,
                                 context: issue.WordContext);
                         }
@@ -1536,7 +1536,7 @@ namespace LT_Spelling_1
             List<TextSpan> ignoredSpans = TextSpan.FindIgnoredSpans(text);
             var activeKeys = new HashSet<string>(StringComparer.Ordinal);
             AiMode scanMode = AiSettingsStore.EffectiveMode;
-            bool aiModeComplete = scanMode == AiMode.Ai;
+            bool aiModeComplete = scanMode == AiMode.AiOnly;
             bool hybridMode = scanMode == AiMode.Hybrid;
             // Refreshed before prefetching, so the calls below see the current LM Studio state;
             // this call blocks the scan thread.
@@ -1680,7 +1680,7 @@ namespace LT_Spelling_1
                 string sentence = paragraphText.Substring(span.Key, span.Value - span.Key);
                 if (string.IsNullOrWhiteSpace(sentence) || sentence.Count(char.IsLetter) < 2) continue;
                 AiParagraphResult unit = null;
-                if (!AiRuntime.TryGetCached(model, sentence, ref unit))
+                if (!AiRuntime.TryGetCached(model, sentence, out unit))
                 {
                     // In any-language mode a missing sentence marks the result incomplete and the
                     // other sentences are still used; otherwise the whole paragraph returns null
@@ -1740,7 +1740,7 @@ namespace LT_Spelling_1
                     if (string.IsNullOrWhiteSpace(sentence) || sentence.Count(char.IsLetter) < 2) continue;
                     totalSentences++;
                     AiParagraphResult hit = null;
-                    if (AiRuntime.TryGetCached(model, sentence, ref hit)) { cachedSentences++; continue; }
+                    if (AiRuntime.TryGetCached(model, sentence, out hit)) { cachedSentences++; continue; }
                     if (queued.Add(sentence)) pending.Add(sentence);
                 }
             }
@@ -1810,7 +1810,7 @@ namespace LT_Spelling_1
                     if (local.LocalIssues.Count == 0) continue;   // nothing local here → no AI call
                     totalFlagged++;
                     AiParagraphResult hit = null;
-                    if (AiRuntime.TryGetCached(model, sentence, ref hit)) { cachedFlagged++; continue; }
+                    if (AiRuntime.TryGetCached(model, sentence, out hit)) { cachedFlagged++; continue; }
                     if (queued.Add(sentence)) pending.Add(sentence);
                 }
             }
@@ -1934,7 +1934,7 @@ namespace LT_Spelling_1
             // the configuration changes.
             SpellChecker.Ai.AiRuntime.TakeLastError();
             SyncModeDropDown();
-            bool canLocalOptions = AiSettingsStore.EffectiveMode != AiMode.Ai;
+            bool canLocalOptions = AiSettingsStore.EffectiveMode != AiMode.AiOnly;
             foreach (CheckerPane panel in Globals.ThisAddIn.GetAllCheckerControls())
                 panel.SetLocalOptionsAvailable(canLocalOptions);
             Word.Document d = null;
@@ -2122,7 +2122,7 @@ namespace LT_Spelling_1
 
                     List<string> aiSuggestions = null;
                     // Tokens with no AI suggestion are not issues in AI-only mode.
-                    if (!aiResult.TryGetSuggestions(tokenStart - paragraphStart, tokenEnd - paragraphStart, ref aiSuggestions))
+                    if (!aiResult.TryGetSuggestions(tokenStart - paragraphStart, tokenEnd - paragraphStart, out aiSuggestions))
                         continue;
 
                     result.Add(new RawIssue
@@ -2228,7 +2228,7 @@ namespace LT_Spelling_1
                     AiParagraphResult aiForSentence = null;
                     // Hybrid mode uses the cached AI verdict of a sentence instead of its local
                     // findings; sentences that have no verdict and no local issues add nothing.
-                    bool aiAvailable = SpellChecker.Ai.AiRuntime.TryGetCached(aiModel, sentenceText, ref aiForSentence);
+                    bool aiAvailable = SpellChecker.Ai.AiRuntime.TryGetCached(aiModel, sentenceText, out aiForSentence);
 
                     if (!aiAvailable && sentenceResult.LocalIssues.Count == 0)
                         continue;
@@ -2477,7 +2477,7 @@ namespace LT_Spelling_1
                         response = Globals.ThisAddIn.SpellService.CheckWord(
                             rawWord, maxSuggestions: 0,
                             isFirstInSentence: isFirstInSentenceFlag,
-                            isSoftCapitalized: isSoftCapitalizedFlag,
+                            softCapital: isSoftCapitalizedFlag,
                             isWithinQuote: isWithinQuote,
                             context: new SpellChecker.WordContext
                             {
@@ -2493,11 +2493,11 @@ namespace LT_Spelling_1
                 }
 
                 if (response == null) continue;
-                // Only NeedsSuggestion with a suggestion list makes an issue; every other status
+                // Only SuggestionsFound with a suggestion list makes an issue; every other status
                 // is skipped.
-                if (response.Status == SpellCheckStatus.KnownWord ||
-                    response.Status == SpellCheckStatus.AbbreviationOrAcronym ||
-                    response.Status != SpellCheckStatus.NeedsSuggestion ||
+                if (response.Status == SpellCheckStatus.ExactLexiconMatch ||
+                    response.Status == SpellCheckStatus.MorphologyMatch ||
+                    response.Status != SpellCheckStatus.SuggestionsFound ||
                     response.Suggestions == null)
                     continue;
 
