@@ -35,13 +35,12 @@ namespace Microsoft.Office.Interop.Word
         public Application()
         {
             Documents = new Documents(this);
-            ActiveWindow = new Window(this);
         }
 
         public Documents Documents { get; }
         public Document ActiveDocument { get; private set; }
         public Selection Selection { get; private set; }
-        public Window ActiveWindow { get; }
+        public Window ActiveWindow { get { return ActiveDocument?.Window; } }
 
         public event ApplicationEvents4_DocumentChangeEventHandler DocumentChange;
         public event ApplicationEvents4_WindowSelectionChangeEventHandler WindowSelectionChange;
@@ -78,16 +77,15 @@ namespace Microsoft.Office.Interop.Word
         }
     }
 
+    // Each document has its own window, as in Word.
     public class Window
     {
-        private readonly Application _application;
-
-        internal Window(Application application)
+        internal Window(Document document)
         {
-            _application = application;
+            Document = document;
         }
 
-        public Document Document { get { return _application.ActiveDocument; } }
+        public Document Document { get; }
 
         // The host keeps the selection in view itself.
         public void ScrollIntoView(object obj, ref object Start) { }
@@ -102,9 +100,11 @@ namespace Microsoft.Office.Interop.Word
             Application = application;
             Name = name;
             Text = "\r";
+            Window = new Window(this);
         }
 
         internal Application Application { get; }
+        internal Window Window { get; }
 
         // Read by the add-in from a worker thread as well: the text is replaced whole, and the range list is locked.
         internal string Text { get; private set; }
