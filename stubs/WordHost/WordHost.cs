@@ -32,7 +32,6 @@ namespace WordHost
                 LicenseActivationClient.EndpointOverride = stub + "/api/activate";
             }
 
-            SampleData.WriteIfMissing(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data"));
             System.Windows.Forms.Application.EnableVisualStyles();
             var word = new Word.Application();
             word.Documents.Add().Content.Text = string.Join("\n", File.ReadAllLines(args[0], Encoding.UTF8));
