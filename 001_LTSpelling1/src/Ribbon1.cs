@@ -2410,6 +2410,7 @@ namespace LT_Spelling_1
                     // come after this branch.
                     SpellChecker.Ai.CachedIssue hit = cachedFull.FirstOrDefault(x => x.Start == tokenStart - sentenceStart && x.End == tokenEnd - sentenceStart);
                     if (hit == null) continue;
+                    if (ignoreCapitalized && StartsWithUppercaseLetter(rawWord)) continue;
 
                     bool isFirstInSentence = false, isSoftCapitalized = false;
                     SpellChecker.WordContext wordCtx = null;

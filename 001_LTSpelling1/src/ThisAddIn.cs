@@ -50,9 +50,10 @@ namespace LT_Spelling_1
         {
             try
             {
-                string dataDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data");
-                DictionaryRuntime runtime = DictionaryRuntime.Build(DictionaryBinaryReader.Load(Path.Combine(dataDir, "dict.bin")));
-                var index = new SuggestionIndex(WordFreqBinaryReader.Load(Path.Combine(dataDir, "lt_freq.bin")));
+                // The library's data folder is copied beside SpellChecker.dll, in the add-in's folder.
+                string dataDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
+                DictionaryRuntime runtime = DictionaryRuntime.Build(DictionaryBinaryReader.Load(Path.Combine(dataDir, "dictionary.bin")));
+                var index = new SuggestionIndex(WordFreqTextLoader.LoadFromTextFileValidated(Path.Combine(dataDir, "wordfreq.txt"), 1, runtime));
                 _spellService = new SpellCheckService(index, runtime);
                 return true;
             }
