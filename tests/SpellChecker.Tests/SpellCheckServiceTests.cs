@@ -8,7 +8,7 @@ using Xunit;
 namespace SpellChecker.Tests
 {
     /// <summary>
-    /// Runs the engine over the sample dictionary and word list shipped in data/.
+    /// Runs the engine over the sample dictionary and word list shipped in Data/.
     /// </summary>
     public class SpellCheckServiceTests
     {
