@@ -18,7 +18,7 @@ namespace SpellChecker.Tests
     /// document, trial and stores per test, and the checker pane shown in a form with a message loop pumped here.
     /// </summary>
     [Collection("Stores")]
-    public class AddInTests : AiTestBase, IDisposable
+    public class AddInTests : FormsTestBase
     {
         // The shipped data's misspelling (knyyga) and agreement error (gera namas).
         private const string Text = "Aš skaitau gerą knyyga. Jis skaito gera namas.";
@@ -33,12 +33,6 @@ namespace SpellChecker.Tests
 
         public AddInTests()
         {
-            TrialStore.PathOverride = Path.Combine(Dir, "roaming.dat");
-            TrialStore.LocalPathOverride = Path.Combine(Dir, "local.dat");
-            TrialStore.RegistryKeyOverride = RegKey + @"\Trial";
-            TrialStore.UtcNowOverride = () => new DateTime(2030, 1, 1, 12, 0, 0, DateTimeKind.Utc);
-            TrialStore.Reload();
-            typeof(TrialStore).Assembly.GetType("SpellChecker.Licensing.DeviceId").GetProperty("RegistryPathOverride").SetValue(null, RegKey);
             AiRuntime.TakeLastError();
             if (_addIn == null)
             {
@@ -214,12 +208,6 @@ namespace SpellChecker.Tests
                 Assert.Equal(new[] { "knyyga" }, Listed);
                 Assert.Equal(new[] { "knyga" }, Ribbon.GetIssueAt(0).Suggestions);
             });
-        }
-
-        public new void Dispose()
-        {
-            TrialStore.UtcNowOverride = null;
-            base.Dispose();
         }
     }
 }
