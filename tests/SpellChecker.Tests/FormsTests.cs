@@ -17,10 +17,7 @@ namespace SpellChecker.Tests
 
         protected FormsTestBase()
         {
-            TrialStore.PathOverride = Path.Combine(Dir, "roaming.dat");
-            TrialStore.LocalPathOverride = Path.Combine(Dir, "local.dat");
-            TrialStore.RegistryKeyOverride = RegKey + @"\Trial";
-            TrialStore.UtcNowOverride = () => Now;
+            StoreTestBase.PointTrialStoreAt(Dir, RegKey, () => Now);
             TrialStore.Reload();
             // DeviceId is internal to the library; its override is reached by name.
             typeof(TrialStore).Assembly.GetType("SpellChecker.Licensing.DeviceId")

@@ -19,12 +19,18 @@ namespace SpellChecker.Tests
 
         protected StoreTestBase()
         {
-            TrialStore.PathOverride = Path.Combine(Dir, "roaming.dat");
-            TrialStore.LocalPathOverride = Path.Combine(Dir, "local.dat");
-            TrialStore.RegistryKeyOverride = Key + @"\Trial";
-            TrialStore.UtcNowOverride = () => Now;
+            PointTrialStoreAt(Dir, Key, () => Now);
             UiText.RegistryPathOverride = Key;
             UiText.Reload();
+        }
+
+        /// <summary>Points TrialStore's files, registry key and clock at a test's own places.</summary>
+        internal static void PointTrialStoreAt(string dir, string key, Func<DateTime> now)
+        {
+            TrialStore.PathOverride = Path.Combine(dir, "roaming.dat");
+            TrialStore.LocalPathOverride = Path.Combine(dir, "local.dat");
+            TrialStore.RegistryKeyOverride = key + @"\Trial";
+            TrialStore.UtcNowOverride = now;
         }
 
         public void Dispose()
