@@ -1614,6 +1614,8 @@ namespace LT_Spelling_1
                     // Cached issues are copied before their positions are shifted, so the stored
                     // copy keeps its original base.
                     List<RawIssue> clonedCached = CloneRawIssues(cachedIssues);
+                    // Words ignored since the paragraph was scanned are left out here too.
+                    clonedCached.RemoveAll(issue => IsWordIgnored(doc, issue.WrongWord));
                     RefreshCachedIssuePositions(clonedCached, paragraph, globalOccurrenceByWord);
                     // Cached paragraphs are not tokenized, so their words are counted here;
                     // otherwise every later paragraph would get a wrong global occurrence index.
@@ -2406,11 +2408,8 @@ namespace LT_Spelling_1
                 // sentence.
                 if (cacheHit)
                 {
-                    // The cache lookup also applies to ignored words and spans, since those checks
-                    // come after this branch.
                     SpellChecker.Ai.CachedIssue hit = cachedFull.FirstOrDefault(x => x.Start == tokenStart - sentenceStart && x.End == tokenEnd - sentenceStart);
                     if (hit == null) continue;
-                    if (ignoreCapitalized && StartsWithUppercaseLetter(rawWord)) continue;
 
                     bool isFirstInSentence = false, isSoftCapitalized = false;
                     SpellChecker.WordContext wordCtx = null;
@@ -2424,11 +2423,11 @@ namespace LT_Spelling_1
                             isFirstInSentence = SentenceTokenizer.IsFirstInSentenceOrLine(fullText, tokenStart);
                             isSoftCapitalized = SentenceTokenizer.IsSoftCapitalized(fullText, tokenStart);
                         }
-                        if (ignoreSoftCapitalized) isSoftCapitalized = true;
                         SentenceContextInfo ctx = SentenceTokenizer.ExtractSentenceContext(fullText, tokenStart, tokenEnd);
                         wordCtx = new SpellChecker.WordContext { SentenceText = ctx.SentenceText, TargetTokenIndex = ctx.TargetTokenIndex, Tokens = ctx.Tokens };
                     }
                     catch { wordCtx = null; }
+                    if (!IsListed(doc, rawWord, ignoreCapitalized, ignoreSoftCapitalized, isFirstInSentence, ref isSoftCapitalized, isWithinQuote, wordCtx)) continue;
 
                     result.LocalIssues.Add(new RawIssue
                     {
@@ -2447,7 +2446,6 @@ namespace LT_Spelling_1
                 // Cheap in-memory skips before the spell-service call.
                 if (IsInsideIgnoredSpan(ignoredSpans, tokenStart, tokenEnd)) continue;
                 if (IsInsideIgnoredSpan(phraseSpansAsTextSpans, tokenStart, tokenEnd)) continue;
-                if (IsWordIgnored(doc, rawWord)) continue;
                 if (SentenceTokenizer.IsEnumerationMarker(fullText, tokenStart, tokenEnd, rawWord)) continue;
                 if (SentenceTokenizer.IsKnownAbbreviation(fullText, tokenStart, tokenEnd, rawWord)) continue;
 
@@ -2467,10 +2465,6 @@ namespace LT_Spelling_1
                         isFirstInSentenceFlag = SentenceTokenizer.IsFirstInSentenceOrLine(fullText, tokenStart);
                         isSoftCapitalizedFlag = SentenceTokenizer.IsSoftCapitalized(fullText, tokenStart);
                     }
-                    // The check skips the token before the spell service is called and records
-                    // nothing for it.
-                    if (ignoreCapitalized && StartsWithUppercaseLetter(rawWord)) continue;
-                    if (ignoreSoftCapitalized) isSoftCapitalizedFlag = true;
 
                     SentenceContextInfo info = SentenceTokenizer.ExtractSentenceContext(fullText, tokenStart, tokenEnd);
                     lock (_spellLock)
@@ -2508,6 +2502,15 @@ namespace LT_Spelling_1
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
 
+                if (newSerialized != null)
+                    newSerialized.Add(new SpellChecker.Ai.CachedIssue {
+                        Start = tokenStart - sentenceStart,
+                        End = tokenEnd - sentenceStart,
+                        Word = rawWord,
+                        Suggestions = suggestions
+                    });
+                if (!IsListed(doc, rawWord, ignoreCapitalized, ignoreSoftCapitalized, isFirstInSentenceFlag, ref isSoftCapitalizedFlag, isWithinQuote, response.WordContext)) continue;
+
                 result.LocalIssues.Add(new RawIssue
                 {
                     WrongWord = rawWord, Suggestions = suggestions,
@@ -2520,14 +2523,6 @@ namespace LT_Spelling_1
                     IsFirstInSentence = isFirstInSentenceFlag, IsSoftCapitalized = isSoftCapitalizedFlag,
                     IsWithinQuote = isWithinQuote, WordContext = response.WordContext
                 });
-
-                if (newSerialized != null)
-                    newSerialized.Add(new SpellChecker.Ai.CachedIssue {
-                        Start = tokenStart - sentenceStart,
-                        End = tokenEnd - sentenceStart,
-                        Word = rawWord,
-                        Suggestions = suggestions
-                    });
             }
 
             // The verdict is stored once the whole sentence has been scanned; a cancel that throws
@@ -2537,6 +2532,23 @@ namespace LT_Spelling_1
                     SpellChecker.Ai.SentenceCache.LocalProfileName(localProfile), sentenceText, newSerialized);
 
             return result;
+        }
+
+        /// <summary>
+        /// Applies the ignore list and the pane's capital-letter options to a word of a sentence's
+        /// verdict, which holds every word the checker flags whatever they were. Under "Ign. Soft
+        /// Caps" a word is listed only if the checker still flags it with a soft capital.
+        /// </summary>
+        private bool IsListed(Word.Document doc, string word, bool ignoreCapitalized, bool ignoreSoftCapitalized,
+            bool isFirstInSentence, ref bool isSoftCapitalized, bool isWithinQuote, SpellChecker.WordContext context)
+        {
+            if (IsWordIgnored(doc, word) || (ignoreCapitalized && StartsWithUppercaseLetter(word))) return false;
+            if (!ignoreSoftCapitalized || isSoftCapitalized) return true;
+            isSoftCapitalized = true;
+            if (!Globals.ThisAddIn.IsSpellCheckerReady) return true;
+            lock (_spellLock)
+                return Globals.ThisAddIn.SpellService.CheckWord(word, 0, isFirstInSentence, true, isWithinQuote, context).Status
+                    == SpellCheckStatus.SuggestionsFound;
         }
 
         private static bool StartsWithUppercaseLetter(string text)

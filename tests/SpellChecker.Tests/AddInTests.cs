@@ -193,6 +193,39 @@ namespace SpellChecker.Tests
             });
         }
 
+        [Fact]
+        public void AnIgnoredWordStaysOutAfterAnotherIssueIsReplaced()
+        {
+            Ui(() =>
+            {
+                Check("Jis skaito namaz.\rJi skaito nammas.");
+                Assert.Equal(new[] { "namaz", "nammas" }, Listed);
+                Issues.SelectedIndex = 0;
+                Click("btnIgnore");
+                Issues.SelectedIndex = 0;
+                Click("btnApply");
+                Assert.Empty(Listed);
+            });
+        }
+
+        [Fact]
+        public void ACapitalizedMisspellingFirstScannedUnderIgnoreCapsIsListedOnceTheOptionIsOff()
+        {
+            Ui(() =>
+            {
+                Check("Jis skaito Nammas ir namaz.");
+                CheckBox ignoreCaps = (CheckBox)_ui.Controls["checkBoxIgnoreCapitalized"];
+                Act(() => ignoreCaps.Checked = true);
+                Assert.Equal(new[] { "namaz" }, Listed);
+                _doc.Content.Text = "Jis skaito Nammas ir namaz.\rJi skaito Knygaa.";
+                Act(Ribbon.button1.PerformClick);
+                Act(Ribbon.button1.PerformClick);
+                Assert.Equal(new[] { "namaz" }, Listed);
+                Act(() => ignoreCaps.Checked = false);
+                Assert.Equal(new[] { "Nammas", "namaz", "Knygaa" }, Listed);
+            });
+        }
+
         // Hybrid (1) sends the locally flagged sentences, AI only (2) every sentence; the stand-in flags knyyga only.
         [Theory]
         [InlineData(1)]
