@@ -53,7 +53,7 @@ namespace LT_Spelling_1
                 // The library's data folder is copied beside SpellChecker.dll, in the add-in's folder.
                 string dataDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data");
                 DictionaryRuntime runtime = DictionaryRuntime.Build(DictionaryBinaryReader.Load(Path.Combine(dataDir, "dict.bin")));
-                var index = new SuggestionIndex(WordFreqTextLoader.LoadFromTextFileValidated(Path.Combine(dataDir, "lt_freq.txt"), 1, runtime));
+                var index = new SuggestionIndex(WordFreqBinaryReader.Load(Path.Combine(dataDir, "lt_freq.bin")));
                 _spellService = new SpellCheckService(index, runtime);
                 return true;
             }
