@@ -10,7 +10,8 @@ namespace LT_Spelling_1
 {
     /// <summary>
     /// AI and language settings. Nothing is stored until Save; the interface language switches at
-    /// once, as the ribbon and the panes follow UiText.Changed.
+    /// once, as the ribbon and the panes follow UiText.Changed, and goes back when the form closes
+    /// without Save.
     /// </summary>
     public class SettingsForm : Form
     {
@@ -50,6 +51,8 @@ namespace LT_Spelling_1
             chkAnyLanguage.Checked = AiSettingsStore.AnyLanguage;
             cmbLanguage.SelectedIndex = UiText.English ? 1 : 0;
             cmbLanguage.SelectedIndexChanged += (s, e) => UiText.SetEnglish(cmbLanguage.SelectedIndex == 1);
+            bool englishAtOpen = UiText.English;
+            this.FormClosed += (s, e) => { if (DialogResult != DialogResult.OK) UiText.SetEnglish(englishAtOpen); };
             ApplyLanguage();
             UiText.Changed += OnUiLanguageChanged;
             this.Disposed += (s, e) => UiText.Changed -= OnUiLanguageChanged;

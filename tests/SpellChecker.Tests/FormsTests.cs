@@ -87,13 +87,17 @@ namespace SpellChecker.Tests
         {
             using (var form = new SettingsForm())
             {
+                form.Show();
                 form.cmbProvider.SelectedIndex = (int)AiProvider.Gemini;
                 form.txtApiKey.Text = "key";
                 form.chkSentenceRewrite.Checked = true;
                 form.chkAnyLanguage.Checked = true;
+                form.cmbLanguage.SelectedIndex = 0;
                 form.btnCancel.PerformClick();
+                form.Close();
                 Assert.False(form.SettingsChanged);
             }
+            Assert.True(UiText.English);
             AiSettingsStore.Reload();
             Assert.False(File.Exists(AiSettingsStore.PathOverride));
             Assert.False(AiSettingsStore.HasApiKeyFor(AiProvider.Gemini));
