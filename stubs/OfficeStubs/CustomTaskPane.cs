@@ -1,5 +1,5 @@
 // Stands in for the Office add-in runtime's task panes (Microsoft.Office.Tools.CustomTaskPane and
-// CustomTaskPaneCollection): a pane holds its control, window, title, width and visibility; the host docks the
+// CustomTaskPaneCollection): a pane holds its control, window and visibility; the host docks the
 // control and follows VisibleChanged.
 using System;
 using System.Collections;
@@ -12,17 +12,14 @@ namespace Microsoft.Office.Tools
     {
         private bool _visible;
 
-        internal CustomTaskPane(UserControl control, string title, object window)
+        internal CustomTaskPane(UserControl control, object window)
         {
             Control = control;
-            Title = title;
             Window = window;
         }
 
         public UserControl Control { get; }
-        public string Title { get; }
         public object Window { get; }
-        public int Width { get; set; }
 
         public bool Visible
         {
@@ -42,11 +39,9 @@ namespace Microsoft.Office.Tools
     {
         private readonly List<CustomTaskPane> _panes = new List<CustomTaskPane>();
 
-        public int Count { get { return _panes.Count; } }
-
         public CustomTaskPane Add(UserControl control, string title, object window)
         {
-            var pane = new CustomTaskPane(control, title, window);
+            var pane = new CustomTaskPane(control, window);
             _panes.Add(pane);
             return pane;
         }

@@ -80,13 +80,6 @@ namespace Microsoft.Office.Interop.Word
     // Each document has its own window, as in Word.
     public class Window
     {
-        internal Window(Document document)
-        {
-            Document = document;
-        }
-
-        public Document Document { get; }
-
         // The host keeps the selection in view itself.
         public void ScrollIntoView(object obj, ref object Start) { }
     }
@@ -100,7 +93,7 @@ namespace Microsoft.Office.Interop.Word
             Application = application;
             Name = name;
             Text = "\r";
-            Window = new Window(this);
+            Window = new Window();
         }
 
         internal Application Application { get; }
@@ -114,11 +107,6 @@ namespace Microsoft.Office.Interop.Word
         public Range Content { get { return Range(0, Text.Length); } }
         public Paragraphs Paragraphs { get { return new Paragraphs(this); } }
         public Revisions Revisions { get { return new Revisions(); } }
-
-        public void Activate()
-        {
-            Application.Activate(this);
-        }
 
         public Range Range(int Start, int End)
         {
