@@ -63,7 +63,7 @@ namespace LT_Spelling_1
             cmbSuggestions.DrawItem += CmbSuggestions_DrawItem;
 
             lstIssues.MouseMove += LstIssues_MouseMove;
-            lstIssues.MouseLeave += (s, e) => _issueToolTip.Hide(lstIssues);
+            lstIssues.MouseLeave += (s, e) => { _issueToolTip.Hide(lstIssues); _toolTipIndex = -1; };
 
             this.Resize += CheckerPane_Resize;
             CheckerPane_Resize(this, EventArgs.Empty);

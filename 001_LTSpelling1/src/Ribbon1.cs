@@ -812,14 +812,18 @@ namespace LT_Spelling_1
             if (doc == null || string.IsNullOrWhiteSpace(word)) return false;
             string key = GetDocumentKey(doc);
             HashSet<string> set;
-            return _ignoredWordsByDocument.TryGetValue(key, out set) && set.Contains(word);
+            lock (_ignoredWordsByDocument) return _ignoredWordsByDocument.TryGetValue(key, out set) && set.Contains(word);
         }
 
         private void AddIgnoredWord(Word.Document doc, string word)
         {
             if (doc == null || string.IsNullOrWhiteSpace(word)) return;
-            HashSet<string> set = GetIgnoredSet(doc);
-            if (set != null) set.Add(word);
+            // The background scan reads the ignore list, so it is changed under the same lock.
+            lock (_ignoredWordsByDocument)
+            {
+                HashSet<string> set = GetIgnoredSet(doc);
+                if (set != null) set.Add(word);
+            }
         }
 
         public void IgnoreAllIssuesAt(int index)
@@ -1014,10 +1018,11 @@ namespace LT_Spelling_1
                 SpellingIssue it = _issues[i];
                 if (it == null) continue;
                 // Restores the selection by the same word, case-insensitively, at the same live
-                // start; only issues that already have a resolved range can match.
+                // start; the rebuilt issues have no range yet, so each is resolved here.
                 if (!string.Equals(it.WrongWord, anchor.WrongWord, StringComparison.OrdinalIgnoreCase)) continue;
-                if (it.IssueRange == null) continue;
-                try { if (it.IssueRange.Start == anchor.Start) return i; } catch { }
+                Word.Range range = ResolveIssueRangeOnDemand(Globals.ThisAddIn.Application.ActiveDocument, it);
+                if (range == null) continue;
+                try { if (range.Start == anchor.Start) return i; } catch { }
             }
             return -1;
         }
@@ -1617,7 +1622,7 @@ namespace LT_Spelling_1
                     // Words ignored since the paragraph was scanned are left out here too.
                     clonedCached.RemoveAll(issue => IsWordIgnored(doc, issue.WrongWord));
                     RefreshCachedIssuePositions(clonedCached, paragraph, globalOccurrenceByWord);
-                    // Cached paragraphs are not tokenized, so their words are counted here;
+                    // Cached paragraphs are not tokenized, so their words and phrases are counted here;
                     // otherwise every later paragraph would get a wrong global occurrence index.
                     CountWordOccurrencesInParagraph(text, paragraph, globalOccurrenceByWord);
                     result.AddRange(clonedCached);
@@ -2020,6 +2025,12 @@ namespace LT_Spelling_1
                 int tmpValue;
                 if (globalOccurrenceByWord.TryGetValue(token, out tmpValue)) currentGlobal = tmpValue;
                 globalOccurrenceByWord[token] = currentGlobal + 1;
+            }
+            // Known phrases are counted too, as a scanned paragraph counts them after its words.
+            foreach (PhraseSpan phrase in SentenceTokenizer.FindKnownPhraseSpans(fullText, paragraphStart, paragraphEnd)) {
+                int currentGlobal;
+                globalOccurrenceByWord.TryGetValue(phrase.WrongText, out currentGlobal);
+                globalOccurrenceByWord[phrase.WrongText] = currentGlobal + 1;
             }
         }
 
