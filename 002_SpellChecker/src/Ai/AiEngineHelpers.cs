@@ -72,7 +72,7 @@ namespace SpellChecker.Ai
                         local.End += chunk.Key;
                         single.Issues.Add(local);
                     }
-                    if (chunks.Count == 1)
+                    if (chunks.Count == 1 && AiSettingsStore.SentenceRewrite)
                     {
                         AddRewriteIssue(single, paragraph, OpenAiGrammarClient.ParseRewrites(content));
                     }
