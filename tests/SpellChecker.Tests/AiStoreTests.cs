@@ -43,6 +43,25 @@ namespace SpellChecker.Tests
         }
 
         [Fact]
+        public void SavingAfterAReadThatFailedOnceKeepsTheOtherProvidersKeys()
+        {
+            AiSettingsStore.Save(AiProvider.OpenAi, "sk-open-1234", null);
+            AiSettingsStore.Save(AiProvider.Claude, "sk-claude-5678", null);
+
+            // Another process holds the file while this one reads it.
+            using (new FileStream(AiSettingsStore.SettingsPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                AiSettingsStore.Reload();
+            }
+            AiSettingsStore.Save(AiProvider.Gemini, "g-key", null);
+            AiSettingsStore.Reload();
+
+            Assert.Equal("sk-open-1234", AiSettingsStore.GetApiKey(AiProvider.OpenAi));
+            Assert.Equal("sk-claude-5678", AiSettingsStore.GetApiKey(AiProvider.Claude));
+            Assert.Equal("g-key", AiSettingsStore.GetApiKey(AiProvider.Gemini));
+        }
+
+        [Fact]
         public void SentenceCacheStoresToAndLoadsFromItsDirectory()
         {
             string profile = "p" + Guid.NewGuid().ToString("N");

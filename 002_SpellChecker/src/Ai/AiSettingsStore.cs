@@ -498,8 +498,10 @@ namespace SpellChecker.Ai
                 {
                     // Only the decrypted keys are dropped on failure. Models, addresses and limits
                     // that loaded before the error stay in memory, and the provider falls back to
-                    // OpenAi only if the failure came before LastProvider was read.
+                    // OpenAi only if the failure came before LastProvider was read. The load is not
+                    // marked done, so the next call reads the file again before anything rewrites it.
                     ApiKeys.Clear();
+                    _loaded = false;
                 }
             }
         }
