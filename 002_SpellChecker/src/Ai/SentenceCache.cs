@@ -152,8 +152,9 @@ namespace SpellChecker.Ai
 
         private static string SanitizeProfileName(string profile)
         {
-            // Characters invalid in file names become underscores.
-            string safe = profile ?? "default";
+            // Characters invalid in file names become underscores. Null and "" share one state in
+            // Profiles, so both map to the same file.
+            string safe = string.IsNullOrEmpty(profile) ? "default" : profile;
             // Distinct profiles can sanitize to the same file name, for example "a/b" and "a:b"
             // both map to "a_b".
             foreach (char c in System.IO.Path.GetInvalidFileNameChars())
@@ -321,6 +322,9 @@ namespace SpellChecker.Ai
                 // of being dropped.
                 state.SaveScheduled = false;
                 if (!state.Dirty) return;
+                // Cleared before the snapshot, so a Store arriving during this write leaves it set
+                // for the save it schedules.
+                state.Dirty = false;
                 try
                 {
                     string path = PathFor(profile);
@@ -361,7 +365,6 @@ namespace SpellChecker.Ai
                     // The time recorded is our own write's, so the next save does not re-merge our
                     // own output.
                     state.LastLoadedFileUtc = File.Exists(path) ? File.GetLastWriteTimeUtc(path) : DateTime.UtcNow;
-                    state.Dirty = false;
                 }
                 catch
                 {
