@@ -109,7 +109,9 @@ namespace SpellChecker
                 return char.ToUpper(normalized[0], new CultureInfo("lt-LT")) + normalized.Substring(1);
             }
 
-            // Mažosios — grąžinam mažosiomis
+            // Mažosios — grąžinam mažosiomis; a capitalised proper noun keeps its capital, as
+            // IsCaseAcceptable rejects the lower-case form.
+            if (IsCapitalized(canonical)) return canonical;
             return canonical.ToLower(new CultureInfo("lt-LT"));
         }
 

@@ -25,6 +25,12 @@ namespace SpellChecker.Tests
         }
 
         [Fact]
+        public void LowerCaseSuggestionKeepsProperNounCapital()
+        {
+            Assert.Equal("Vilnius", CaseHelper.ApplyCaseSuggestion("Vilnius", "vilnius"));
+        }
+
+        [Fact]
         public void MixedCaseAndNormalize()
         {
             Assert.True(CaseHelper.IsMixedCase("VILniUS"));
