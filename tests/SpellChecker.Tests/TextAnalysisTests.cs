@@ -32,6 +32,17 @@ namespace SpellChecker.Tests
         }
 
         [Fact]
+        public void InitialDotDoesNotEndSentence()
+        {
+            const string text = "Jis ir J. Jonaitis skaito knygą.";
+            int word = text.IndexOf("skaito");
+
+            Assert.False(SentenceTokenizer.IsFirstInSentenceOrLine(text, text.IndexOf("Jonaitis")));
+            Assert.Equal("Jis ir J. Jonaitis skaito knygą",
+                SentenceTokenizer.ExtractSentenceContext(text, word, word + "skaito".Length).SentenceText);
+        }
+
+        [Fact]
         public void IgnoredSpansCoverAddresses()
         {
             const string text = "Rašykite info@pastas.lt arba www.vu.lt dabar";

@@ -654,8 +654,7 @@ namespace SpellChecker.TextAnalysis
                     int wordEnd = i - 1;
                     bool isAbbreviation = false;
                     // Tries candidates of 1 to 6 characters before the dot. Only a candidate
-                    // preceded by a space is checked, which is how the space-prefixed initial
-                    // pattern " A" can match.
+                    // preceded by a space is checked, so a one-letter candidate is a whole word.
                     for (int wordLen = 0; wordLen < 6; wordLen++)
                     {
                         int wordStartCandidate = wordEnd - wordLen;
@@ -931,9 +930,8 @@ namespace SpellChecker.TextAnalysis
 
         public static bool IsInitial(string input)
         {
-            // Matches only a space followed by one capital Latin letter or one letter in the range
-            // Ą–Ž. The leading space is required.
-            return Regex.IsMatch(input, "^( [A-Z]| [Ą-Ž])$");
+            // Matches only one capital Latin letter or one letter in the range Ą–Ž.
+            return Regex.IsMatch(input, "^([A-Z]|[Ą-Ž])$");
         }
 
         private static bool IsNumericDotInsideToken(string text, int index, int limitEnd)
