@@ -658,13 +658,13 @@ namespace SpellChecker.TextAnalysis
                     for (int wordLen = 0; wordLen < 6; wordLen++)
                     {
                         int wordStartCandidate = wordEnd - wordLen;
-                        // Running past the text start ends the search and treats the whole text as
-                        // one sentence.
+                        // Running past the text start ends the search; a candidate at the text
+                        // start needs no space before it.
                         if (wordStartCandidate < 0)
-                            return 0;
+                            break;
 
                         string candidate = text.Substring(wordStartCandidate, i - wordStartCandidate);
-                        if (wordStartCandidate <= 0 || text[wordStartCandidate - 1] != ' ')
+                        if (wordStartCandidate > 0 && text[wordStartCandidate - 1] != ' ')
                             continue;
 
                         if (IsKnownAbbreviationCore(candidate) || IsInitial(candidate))
