@@ -890,6 +890,7 @@ namespace SpellChecker.TextAnalysis
                     NormalizedText = punctuation,
                     Start = index,
                     End = index + 1,
+                    Index = tokenIndex++,
                     IsWord = false,
                     IsPunctuation = true,
                     IsComma = (c == ','),
