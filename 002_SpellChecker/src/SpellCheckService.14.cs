@@ -612,10 +612,10 @@ namespace SpellChecker
                             if (nextNode.IsWord)
                             {
                                 var nextNominativeNouns = nextNode.Analyses
-                                    .Where(a => IsNounLike(a) && a.Linksnis == 2)
+                                    .Where(a => IsNounLike(a) && a.Linksnis == 1)
                                     .ToList();
 
-                                // A noun with no Linksnis 2 reading ends the coordination, so
+                                // A noun with no Linksnis 1 reading ends the coordination, so
                                 // nouns past it are not collected.
                                 if (nextNominativeNouns.Count == 0 
                                     && nextNode.Analyses.Any(IsNounLike))

@@ -75,6 +75,14 @@ namespace SpellChecker.Tests
         }
 
         [Fact]
+        public void CheckWord_AdjectiveBeforeCoordinatedNominativeNouns_SuggestsFormForEachNoun()
+        {
+            SpellCheckResponse response = CheckInSentence(NewService(), "Gera namai ir knygos.", 0, 4);
+
+            Assert.Equal(new[] { "Geri", "Geros" }, response.Suggestions.Select(s => s.Word));
+        }
+
+        [Fact]
         public void AnalyseSentence_KeepsOnlyTheCaseThePrepositionGoverns()
         {
             var tokens = SentenceTokenizer.ExtractContextTokens("Jis skaito su gera knyga.");
