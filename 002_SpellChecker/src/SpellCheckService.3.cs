@@ -466,7 +466,10 @@ namespace SpellChecker
                     return true;
                 }
 
-                CanPassThroughNominalMaterialForDisambiguation(tokens, analysesByToken, i);
+                if (!CanPassThroughNominalMaterialForDisambiguation(tokens, analysesByToken, i))
+                {
+                    break;
+                }
             }
 
             return false;
