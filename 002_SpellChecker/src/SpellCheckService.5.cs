@@ -447,9 +447,10 @@ if (IsCollectiveQuantityDeterminer(current))
                 SyntaxNode next = graph.GetNode(node.Index + 1);
                 if (next != null &&
                     next.IsWord &&
-                    next.Analyses.Any(a =>
+                    next.Analyses.Any(IsNounLike) &&
+                    !next.Analyses.Any(a =>
                         IsNounLike(a) &&
-                        !(a.Linksnis == 2)))
+                        a.Linksnis == 2))
                 {
                     result.Score += 3;
                     return;
