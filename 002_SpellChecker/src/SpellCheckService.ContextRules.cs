@@ -81,14 +81,6 @@ namespace SpellChecker
                     return result;
                 }
 
-                // The dangling case is checked before the participle and numeral cases, so a
-                // preposition that qualifies for both still gets the score of 1.
-                if (IsDanglingPrepositionAllowed(node, graph))
-                {
-                    result.Score += 1;
-                    return result;
-                }
-
                 if (HasPadalyvisComplementToRight(node, graph))
                 {
                     result.Score += 6;
@@ -98,6 +90,12 @@ namespace SpellChecker
                 if (IsPrepositionFollowedByMatchingNumeral(node, graph))
                 {
                     result.Score += 4;
+                    return result;
+                }
+
+                if (IsDanglingPrepositionAllowed(node, graph))
+                {
+                    result.Score += 1;
                     return result;
                 }
 
