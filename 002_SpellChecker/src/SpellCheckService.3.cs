@@ -895,14 +895,14 @@ namespace SpellChecker
             }
 
             int bestScore = scored.Max(x => x.Rule.Score);
-            // Only readings that tie on both counts survive: the most applied rules and the
-            // highest score across all candidates.
+            // Readings that tie on both counts survive: the most applied rules and the highest
+            // score across all candidates. When no reading holds both, those holding either do.
             var best = scored.Where(x => x.Rule.AppliedRules == maxApplied && x.Rule.Score == bestScore).Select(x => x.Analysis).ToList();
             if (best.Count > 0)
             {
                 return best;
             }
-            return new List<WordMetadata>();
+            return scored.Where(x => x.Rule.AppliedRules == maxApplied || x.Rule.Score == bestScore).Select(x => x.Analysis).ToList();
         }
     }
 }
