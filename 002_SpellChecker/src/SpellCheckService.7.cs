@@ -499,11 +499,9 @@ result.Score = result.Score;
 
 		        if (split)
 		        {
-		            // The boundary token is left out of both clauses. Math.Max keeps start ≤ end,
-		            // and AddClause still drops a clause that would be empty. For example, a
-		            // boundary at index 0 gives AddClause(0, 0, 0), a one-node clause holding the
-		            // boundary itself.
-		            AddClause(graph, clauses, clauseIndex++, start, Math.Max(start, i - 1));
+		            // The boundary token is left out of both clauses. AddClause drops a clause
+		            // that would be empty, e.g. before a boundary at index 0.
+		            AddClause(graph, clauses, clauseIndex++, start, i - 1);
 		            start = i + 1;
 		        }
 		    }
