@@ -61,7 +61,7 @@ namespace SpellChecker
 
             // An adjective reading followed closely by a matching noun loses 75, so the noun after
             // it can win the edge instead.
-            if (nounAnalysis != null && LooksLikePrematureAdjectivalComplement(graph, clause, prep.Index, target.Index, nounAnalysis))
+            if (adjectiveAnalysis != null && LooksLikePrematureAdjectivalComplement(graph, clause, prep.Index, target.Index, adjectiveAnalysis))
                 score -= 75;
 
             // The 90-point penalty applies to any reading, so a modifier with its matching noun
