@@ -2,10 +2,6 @@ using System.Web.Script.Serialization;
 
 namespace SpellChecker
 {
-    // -----------------------------------------------------------------
-    // 1. DATA CLASSES & CONFIGURATION
-    // -----------------------------------------------------------------
-
     public partial class SpellCheckService
     {
         /// <summary>
