@@ -23,7 +23,7 @@ namespace LT_Spelling_1
         {
             this.tab1 = this.Factory.CreateRibbonTab();
             this.group1 = this.Factory.CreateRibbonGroup();
-            this.button1 = this.Factory.CreateRibbonButton();
+            this.buttonCheck = this.Factory.CreateRibbonButton();
             this.buttonSettings = this.Factory.CreateRibbonButton();
             this.buttonLicense = this.Factory.CreateRibbonButton();
             this.boxLicenseHelp = this.Factory.CreateRibbonBox();
@@ -46,21 +46,21 @@ namespace LT_Spelling_1
             //
             // group1
             //
-            this.group1.Items.Add(this.button1);
+            this.group1.Items.Add(this.buttonCheck);
             this.group1.Items.Add(this.buttonSettings);
             this.group1.Items.Add(this.boxLicenseHelp);
             this.group1.Items.Add(this.dropDownMode);
             this.group1.Label = "Spelling";
             this.group1.Name = "group1";
             //
-            // button1
+            // buttonCheck
             //
-            this.button1.ControlSize = Microsoft.Office.Core.RibbonControlSize.RibbonControlSizeLarge;
-            this.button1.Label = "Tikrinti LT";
-            this.button1.Name = "button1";
-            this.button1.OfficeImageId = "Spelling";
-            this.button1.ShowImage = true;
-            this.button1.Click += new Microsoft.Office.Tools.Ribbon.RibbonControlEventHandler(this.button1_Click_1);
+            this.buttonCheck.ControlSize = Microsoft.Office.Core.RibbonControlSize.RibbonControlSizeLarge;
+            this.buttonCheck.Label = "Tikrinti LT";
+            this.buttonCheck.Name = "button1";
+            this.buttonCheck.OfficeImageId = "Spelling";
+            this.buttonCheck.ShowImage = true;
+            this.buttonCheck.Click += new Microsoft.Office.Tools.Ribbon.RibbonControlEventHandler(this.buttonCheck_Click);
             //
             // buttonSettings
             //
@@ -134,7 +134,7 @@ namespace LT_Spelling_1
 
         internal Microsoft.Office.Tools.Ribbon.RibbonTab tab1;
         internal Microsoft.Office.Tools.Ribbon.RibbonGroup group1;
-        internal Microsoft.Office.Tools.Ribbon.RibbonButton button1;
+        internal Microsoft.Office.Tools.Ribbon.RibbonButton buttonCheck;
         internal Microsoft.Office.Tools.Ribbon.RibbonButton buttonSettings;
         internal Microsoft.Office.Tools.Ribbon.RibbonButton buttonLicense;
         internal Microsoft.Office.Tools.Ribbon.RibbonButton buttonHelp;

@@ -101,7 +101,7 @@ namespace LT_Spelling_1
         {
             try
             {
-                button1.Label = UiText.T("Tikrinti LT", "Check LT");
+                buttonCheck.Label = UiText.T("Tikrinti LT", "Check LT");
                 buttonSettings.Label = "⚙ " + UiText.T("Nustatymai", "Settings");
                 buttonSettings.ScreenTip = UiText.T("AI ir kalbos nustatymai", "AI and language settings");
                 buttonLicense.Label = UiText.T("Licencija", "Licence");
@@ -152,7 +152,7 @@ namespace LT_Spelling_1
             }
             catch { return true; }   // an unexpected gate failure does not block checking
         }
-        private async void button1_Click_1(object sender, RibbonControlEventArgs e)
+        private async void buttonCheck_Click(object sender, RibbonControlEventArgs e)
         {
             try
             {

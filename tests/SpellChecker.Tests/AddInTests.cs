@@ -100,7 +100,7 @@ namespace SpellChecker.Tests
             _form = new Form();
             _form.Controls.Add(_ui);
             _form.Show();
-            Act(Ribbon.button1.PerformClick);
+            Act(Ribbon.buttonCheck.PerformClick);
         }
 
         // Pumps the message loop until the pane no longer shows loading or checking ("...").
@@ -218,8 +218,8 @@ namespace SpellChecker.Tests
                 Act(() => ignoreCaps.Checked = true);
                 Assert.Equal(new[] { "namaz" }, Listed);
                 _doc.Content.Text = "Jis skaito Nammas ir namaz.\rJi skaito Knygaa.";
-                Act(Ribbon.button1.PerformClick);
-                Act(Ribbon.button1.PerformClick);
+                Act(Ribbon.buttonCheck.PerformClick);
+                Act(Ribbon.buttonCheck.PerformClick);
                 Assert.Equal(new[] { "namaz" }, Listed);
                 Act(() => ignoreCaps.Checked = false);
                 Assert.Equal(new[] { "Nammas", "namaz", "Knygaa" }, Listed);
