@@ -2079,10 +2079,10 @@ namespace LT_Spelling_1
                 for (int p = paragraphStart; p < paragraphEnd; )
                 {
                     if (!SentenceTokenizer.IsWordChar(fullText[p])) { p++; continue; }
-                    int s0 = p;
-                    while (p < paragraphEnd && SentenceTokenizer.IsTokenChar(fullText, s0, p, paragraphEnd)) p++;
-                    if (SentenceTokenizer.ContainsLetters(fullText.Substring(s0, p - s0)))
-                        tokenRanges.Add(((long)s0 << 32) | (uint)p);
+                    int tokenStart = p;
+                    while (p < paragraphEnd && SentenceTokenizer.IsTokenChar(fullText, tokenStart, p, paragraphEnd)) p++;
+                    if (SentenceTokenizer.ContainsLetters(fullText.Substring(tokenStart, p - tokenStart)))
+                        tokenRanges.Add(((long)tokenStart << 32) | (uint)p);
                 }
                 // AI issues whose span is exactly a local token are left to the token loop; the
                 // ones kept here are off-token issues with at least one suggestion that end inside
