@@ -2857,15 +2857,15 @@ namespace LT_Spelling_1
             if (targetIdx < 0)
             {
                 // Cursor is past every issue — pick the one with the largest start.
-                int bestEnd = -1;
+                int largestStart = -1;
                 for (int i = 0; i < _issues.Count; i++)
                 {
                     SpellingIssue it = _issues[i];
                     if (it == null) continue;
                     int ws = GetIssueApproximateWordStart(it);
-                    if (ws > bestEnd)
+                    if (ws > largestStart)
                     {
-                        bestEnd = ws;
+                        largestStart = ws;
                         targetIdx = i;
                     }
                 }
