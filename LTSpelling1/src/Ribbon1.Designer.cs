@@ -21,8 +21,8 @@ namespace LT_Spelling_1
 
         private void InitializeComponent()
         {
-            this.tab1 = this.Factory.CreateRibbonTab();
-            this.group1 = this.Factory.CreateRibbonGroup();
+            this.tabHome = this.Factory.CreateRibbonTab();
+            this.groupSpelling = this.Factory.CreateRibbonGroup();
             this.buttonCheck = this.Factory.CreateRibbonButton();
             this.buttonSettings = this.Factory.CreateRibbonButton();
             this.buttonLicense = this.Factory.CreateRibbonButton();
@@ -32,26 +32,26 @@ namespace LT_Spelling_1
             this.modeItemOff = this.Factory.CreateRibbonDropDownItem();
             this.modeItemHybrid = this.Factory.CreateRibbonDropDownItem();
             this.modeItemAi = this.Factory.CreateRibbonDropDownItem();
-            this.tab1.SuspendLayout();
-            this.group1.SuspendLayout();
+            this.tabHome.SuspendLayout();
+            this.groupSpelling.SuspendLayout();
             this.SuspendLayout();
             //
-            // tab1
+            // tabHome
             //
-            this.tab1.ControlId.ControlIdType = Microsoft.Office.Tools.Ribbon.RibbonControlIdType.Office;
-            this.tab1.ControlId.OfficeId = "TabHome";
-            this.tab1.Groups.Add(this.group1);
-            this.tab1.Label = "TabHome";
-            this.tab1.Name = "tab1";
+            this.tabHome.ControlId.ControlIdType = Microsoft.Office.Tools.Ribbon.RibbonControlIdType.Office;
+            this.tabHome.ControlId.OfficeId = "TabHome";
+            this.tabHome.Groups.Add(this.groupSpelling);
+            this.tabHome.Label = "TabHome";
+            this.tabHome.Name = "tab1";
             //
-            // group1
+            // groupSpelling
             //
-            this.group1.Items.Add(this.buttonCheck);
-            this.group1.Items.Add(this.buttonSettings);
-            this.group1.Items.Add(this.boxLicenseHelp);
-            this.group1.Items.Add(this.dropDownMode);
-            this.group1.Label = "Spelling";
-            this.group1.Name = "group1";
+            this.groupSpelling.Items.Add(this.buttonCheck);
+            this.groupSpelling.Items.Add(this.buttonSettings);
+            this.groupSpelling.Items.Add(this.boxLicenseHelp);
+            this.groupSpelling.Items.Add(this.dropDownMode);
+            this.groupSpelling.Label = "Spelling";
+            this.groupSpelling.Name = "group1";
             //
             // buttonCheck
             //
@@ -123,17 +123,17 @@ namespace LT_Spelling_1
             //
             this.Name = "Ribbon1";
             this.RibbonType = "Microsoft.Word.Document";
-            this.Tabs.Add(this.tab1);
+            this.Tabs.Add(this.tabHome);
             this.Load += new Microsoft.Office.Tools.Ribbon.RibbonUIEventHandler(this.Ribbon1_Load);
-            this.tab1.ResumeLayout(false);
-            this.tab1.PerformLayout();
-            this.group1.ResumeLayout(false);
-            this.group1.PerformLayout();
+            this.tabHome.ResumeLayout(false);
+            this.tabHome.PerformLayout();
+            this.groupSpelling.ResumeLayout(false);
+            this.groupSpelling.PerformLayout();
             this.ResumeLayout(false);
         }
 
-        internal Microsoft.Office.Tools.Ribbon.RibbonTab tab1;
-        internal Microsoft.Office.Tools.Ribbon.RibbonGroup group1;
+        internal Microsoft.Office.Tools.Ribbon.RibbonTab tabHome;
+        internal Microsoft.Office.Tools.Ribbon.RibbonGroup groupSpelling;
         internal Microsoft.Office.Tools.Ribbon.RibbonButton buttonCheck;
         internal Microsoft.Office.Tools.Ribbon.RibbonButton buttonSettings;
         internal Microsoft.Office.Tools.Ribbon.RibbonButton buttonLicense;
