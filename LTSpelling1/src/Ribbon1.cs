@@ -969,7 +969,7 @@ namespace LT_Spelling_1
                 char c = snapshotText[i];
                 // Char 12 (form feed) ends a span without being part of it, and an empty span
                 // before it is not added.
-                if (c == (char)12) {
+                if (c == SpecialCharacterMapper.FF) {
                     if (paragraphStart < i) result.Add(Tuple.Create(paragraphStart, i));
                     paragraphStart = i + 1;
                 }
