@@ -1398,8 +1398,7 @@ namespace LT_Spelling_1
                 {
                     if (raw == null || string.IsNullOrWhiteSpace(raw.WrongWord)) continue;
 
-                    Word.Range range = null;
-                    range = TryResolveIssueRangeByParagraphOffset(doc, paragraph, paragraphSnapshotText, raw, ref localParagraphSearchStart);
+                    Word.Range range = TryResolveIssueRangeByParagraphOffset(doc, paragraph, paragraphSnapshotText, raw, ref localParagraphSearchStart);
                     if (range == null)
                     {
                         int paragraphSearchStart = paragraph.WordStart;
@@ -2021,9 +2020,8 @@ namespace LT_Spelling_1
                 int tokenEnd = i;
                 string token = fullText.Substring(tokenStart, tokenEnd - tokenStart);
                 if (string.IsNullOrWhiteSpace(token) || !SentenceTokenizer.ContainsLetters(token)) continue;
-                int currentGlobal = 0;
-                int tmpValue;
-                if (globalOccurrenceByWord.TryGetValue(token, out tmpValue)) currentGlobal = tmpValue;
+                int currentGlobal;
+                globalOccurrenceByWord.TryGetValue(token, out currentGlobal);
                 globalOccurrenceByWord[token] = currentGlobal + 1;
             }
             // Known phrases are counted too, as a scanned paragraph counts them after its words.
@@ -2113,13 +2111,12 @@ namespace LT_Spelling_1
                     // Occurrence counters advance for every token, including those skipped below,
                     // so the indices match FindNthWholeWordInDocument, which counts every
                     // whole-word hit.
-                    int globalIndex = 0;
-                    int tmpValue;
-                    if (globalOccurrenceByWord.TryGetValue(rawWord, out tmpValue)) globalIndex = tmpValue;
+                    int globalIndex;
+                    globalOccurrenceByWord.TryGetValue(rawWord, out globalIndex);
                     globalOccurrenceByWord[rawWord] = globalIndex + 1;
 
-                    int paragraphIndex = 0;
-                    if (paragraphOccurrenceByWord.TryGetValue(rawWord, out tmpValue)) paragraphIndex = tmpValue;
+                    int paragraphIndex;
+                    paragraphOccurrenceByWord.TryGetValue(rawWord, out paragraphIndex);
                     paragraphOccurrenceByWord[rawWord] = paragraphIndex + 1;
 
                     if (IsInsideIgnoredSpan(ignoredSpans, tokenStart, tokenEnd) ||
@@ -2300,12 +2297,11 @@ namespace LT_Spelling_1
             foreach (PhraseSpan phrase in phraseSpans)
             {
                 if (IsWordIgnored(doc, phrase.WrongText)) continue;
-                int globalIndex = 0;
-                int tmpValue;
-                if (globalOccurrenceByWord.TryGetValue(phrase.WrongText, out tmpValue)) globalIndex = tmpValue;
+                int globalIndex;
+                globalOccurrenceByWord.TryGetValue(phrase.WrongText, out globalIndex);
                 globalOccurrenceByWord[phrase.WrongText] = globalIndex + 1;
-                int paragraphIndex = 0;
-                if (paragraphOccurrenceByWord.TryGetValue(phrase.WrongText, out tmpValue)) paragraphIndex = tmpValue;
+                int paragraphIndex;
+                paragraphOccurrenceByWord.TryGetValue(phrase.WrongText, out paragraphIndex);
                 paragraphOccurrenceByWord[phrase.WrongText] = paragraphIndex + 1;
 
                 result.Add(new RawIssue
@@ -2398,13 +2394,12 @@ namespace LT_Spelling_1
                 string rawWord = fullText.Substring(tokenStart, tokenEnd - tokenStart);
                 if (string.IsNullOrWhiteSpace(rawWord) || !SentenceTokenizer.ContainsLetters(rawWord)) continue;
 
-                int globalIndex = 0;
-                int tmpValue;
-                if (globalOccurrenceByWord.TryGetValue(rawWord, out tmpValue)) globalIndex = tmpValue;
+                int globalIndex;
+                globalOccurrenceByWord.TryGetValue(rawWord, out globalIndex);
                 globalOccurrenceByWord[rawWord] = globalIndex + 1;
 
-                int paragraphIndex = 0;
-                if (paragraphOccurrenceByWord.TryGetValue(rawWord, out tmpValue)) paragraphIndex = tmpValue;
+                int paragraphIndex;
+                paragraphOccurrenceByWord.TryGetValue(rawWord, out paragraphIndex);
                 paragraphOccurrenceByWord[rawWord] = paragraphIndex + 1;
 
                 result.Tokens.Add(new TokenPosition
