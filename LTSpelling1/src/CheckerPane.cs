@@ -480,7 +480,7 @@ namespace LT_Spelling_1
             SettingsChanged?.Invoke();
         }
 
-        private void ignoreAll_Click(object sender, EventArgs e)
+        private void btnIgnoreAll_Click(object sender, EventArgs e)
         {
             int index = lstIssues.SelectedIndex;
             if (index >= 0 && index < _issues.Count)
@@ -678,7 +678,7 @@ namespace LT_Spelling_1
             this.btnIgnoreAll.TabIndex = 3;
             this.btnIgnoreAll.Text = "Ign. all";
             this.btnIgnoreAll.UseVisualStyleBackColor = true;
-            this.btnIgnoreAll.Click += new EventHandler(this.ignoreAll_Click);
+            this.btnIgnoreAll.Click += new EventHandler(this.btnIgnoreAll_Click);
             // 
             // btnApplyAll
             // 
