@@ -52,13 +52,13 @@ namespace SpellChecker.Ai
                 Dictionary<string, object> root = rootObj as Dictionary<string, object>;
                 Dictionary<string, object> usage = root != null && root.ContainsKey("usage") ? root["usage"] as Dictionary<string, object> : null;
                 if (usage == null) return;
-                Func<string, long> num = key => usage.ContainsKey(key) && usage[key] != null ? Convert.ToInt64(usage[key]) : 0L;
+                Func<string, long> tokenCount = key => usage.ContainsKey(key) && usage[key] != null ? Convert.ToInt64(usage[key]) : 0L;
                 // Different backends name the counts differently; the names are summed, assuming a
                 // response fills only one naming scheme, and any missing key counts as 0.
-                long input = num("prompt_tokens") + num("input_tokens") + num("total_input_tokens");
+                long input = tokenCount("prompt_tokens") + tokenCount("input_tokens") + tokenCount("total_input_tokens");
                 // Thought tokens are billed as output, so they are added to the output count.
-                long output = num("completion_tokens") + num("output_tokens") + num("total_output_tokens") + num("total_thought_tokens");
-                long cached = num("total_cached_tokens") + num("cache_read_input_tokens");
+                long output = tokenCount("completion_tokens") + tokenCount("output_tokens") + tokenCount("total_output_tokens") + tokenCount("total_thought_tokens");
+                long cached = tokenCount("total_cached_tokens") + tokenCount("cache_read_input_tokens");
                 bool hasCacheInfo = usage.ContainsKey("total_cached_tokens") || usage.ContainsKey("cache_read_input_tokens");
                 string line;
                 lock (UsageGate)
