@@ -61,7 +61,7 @@ namespace SpellChecker.Ai
                 string paragraph = pack[0];
                 AiParagraphResult single = new AiParagraphResult { Text = paragraph };
                 map[paragraph] = single;
-                List<KeyValuePair<int, string>> chunks = OpenAiGrammarClient.SplitIntoChunks(paragraph, 2800);
+                List<KeyValuePair<int, string>> chunks = OpenAiGrammarClient.SplitIntoChunks(paragraph, OpenAiGrammarClient.MaxChunkLength);
                 foreach (KeyValuePair<int, string> chunk in chunks)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
