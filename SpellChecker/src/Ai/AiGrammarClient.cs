@@ -29,7 +29,7 @@ namespace SpellChecker.Ai
             {
                 case AiProvider.LmStudio: return LmStudioMaxPackLength;
                 case AiProvider.Gemini: return GeminiMaxPackLength;
-                default: return 3500;
+                default: return OpenAiGrammarClient.MaxPackLength;
             }
         }
 

@@ -312,7 +312,7 @@ namespace SpellChecker.Ai
 
             // Groups paragraphs into shared requests with a size budget of 3500, cutting the
             // number of calls.
-            foreach (List<string> pack in OpenAiGrammarClient.PackParagraphs(results.Keys, 3500))
+            foreach (List<string> pack in OpenAiGrammarClient.PackParagraphs(results.Keys, OpenAiGrammarClient.MaxPackLength))
             {
                 // Cancellation is checked between packs; packs already finished stay in the
                 // results.
