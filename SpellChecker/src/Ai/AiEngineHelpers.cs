@@ -233,8 +233,8 @@ namespace SpellChecker.Ai
                     int highlightStart = match.Sentence.IndexOf('«');
                     if (highlightStart >= 0)
                     {
-                        List<string> cleaned, bestSet;
-                        AiSuggestionRules.Clean(plainSentence, highlightStart, highlightStart + match.Word.Length, match.Word, suggestions, out cleaned, out bestSet);
+                        List<string> cleaned, attached;
+                        AiSuggestionRules.Clean(plainSentence, highlightStart, highlightStart + match.Word.Length, match.Word, suggestions, out cleaned, out attached);
                         verdict.Suggestions = cleaned.Take(3).ToList();
                     }
                     else
