@@ -114,7 +114,7 @@ namespace SpellChecker.Ai
                     tag = h.ToString("x8");
                 }
                 catch { }
-                string name2 = name + "_" + tag;
+                string profileName = name + "_" + tag;
                 try
                 {
                     string cacheDir = CacheDirectory;
@@ -130,8 +130,8 @@ namespace SpellChecker.Ai
                             // removed.
                             if (string.Equals(stem, name, StringComparison.OrdinalIgnoreCase)
                                 || (stem.StartsWith(name + "_", StringComparison.OrdinalIgnoreCase)
-                                    && !string.Equals(stem, name2, StringComparison.OrdinalIgnoreCase)
-                                    && stem.Length == name2.Length))
+                                    && !string.Equals(stem, profileName, StringComparison.OrdinalIgnoreCase)
+                                    && stem.Length == profileName.Length))
                                 System.IO.File.Delete(f);
                         }
                     }
@@ -139,7 +139,7 @@ namespace SpellChecker.Ai
                 catch { /* stale prefixed files are harmless */ }
                 // GetOrAdd may run this factory more than once under a race, so the cleanup can
                 // repeat; deleting an absent file is harmless.
-                return name2;
+                return profileName;
             });
         }
 
