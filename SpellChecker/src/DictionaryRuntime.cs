@@ -59,23 +59,23 @@ namespace SpellChecker
                 // changed too.
                 if (r.SaknisNormalized == null) r.SaknisNormalized = NormalizeWord(r.Saknis);   // jei dar nenormalizuota
 
-                List<SaknisEntry> list1;
+                List<SaknisEntry> rootsWithText;
                 // A null Saknis would throw as a dictionary key; Normalize leaves null as null.
-                if (!rt.RootsByText.TryGetValue(r.Saknis, out list1))
+                if (!rt.RootsByText.TryGetValue(r.Saknis, out rootsWithText))
                 {
-                    list1 = new List<SaknisEntry>();
-                    rt.RootsByText[r.Saknis] = list1;
+                    rootsWithText = new List<SaknisEntry>();
+                    rt.RootsByText[r.Saknis] = rootsWithText;
                 }
                 // Several roots may share text, so each key maps to a list in file order.
-                list1.Add(r);
+                rootsWithText.Add(r);
 
-                List<SaknisEntry> list2;
-                if (!rt.RootsByNormalizedText.TryGetValue(r.SaknisNormalized, out list2))
+                List<SaknisEntry> rootsWithNormalizedText;
+                if (!rt.RootsByNormalizedText.TryGetValue(r.SaknisNormalized, out rootsWithNormalizedText))
                 {
-                    list2 = new List<SaknisEntry>();
-                    rt.RootsByNormalizedText[r.SaknisNormalized] = list2;
+                    rootsWithNormalizedText = new List<SaknisEntry>();
+                    rt.RootsByNormalizedText[r.SaknisNormalized] = rootsWithNormalizedText;
                 }
-                list2.Add(r);
+                rootsWithNormalizedText.Add(r);
             }
 
             rt.EndingsByText = new Dictionary<string, List<GaluneEntry>>();
@@ -84,13 +84,13 @@ namespace SpellChecker
 
             foreach (var g in data.Galunes)
             {
-                List<GaluneEntry> list3;
-                if (!rt.EndingsByText.TryGetValue(g.Gal, out list3))
+                List<GaluneEntry> endingsWithText;
+                if (!rt.EndingsByText.TryGetValue(g.Gal, out endingsWithText))
                 {
-                    list3 = new List<GaluneEntry>();
-                    rt.EndingsByText[g.Gal] = list3;
+                    endingsWithText = new List<GaluneEntry>();
+                    rt.EndingsByText[g.Gal] = endingsWithText;
                 }
-                list3.Add(g);
+                endingsWithText.Add(g);
 
                 Dictionary<int, GaluneEntry> map;
                 if (!rt.EndingsByFIdFnr.TryGetValue(g.FId, out map))
@@ -102,25 +102,25 @@ namespace SpellChecker
                 // EndingsAllByFId keeps all of them.
                 rt.EndingsByFIdFnr[g.FId][g.FNr] = g;
 
-                List<GaluneEntry> list4;
-                if (!rt.EndingsAllByFId.TryGetValue(g.FId, out list4))
+                List<GaluneEntry> endingsOfFId;
+                if (!rt.EndingsAllByFId.TryGetValue(g.FId, out endingsOfFId))
                 {
-                    list4 = new List<GaluneEntry>();
-                    rt.EndingsAllByFId[g.FId] = list4;
+                    endingsOfFId = new List<GaluneEntry>();
+                    rt.EndingsAllByFId[g.FId] = endingsOfFId;
                 }
-                list4.Add(g);
+                endingsOfFId.Add(g);
             }
 
             rt.PrefixesByText = new Dictionary<string, List<PrefixEntry>>();
             foreach (var p in data.Prefixes)
             {
-                List<PrefixEntry> list5;
-                if (!rt.PrefixesByText.TryGetValue(p.Pr, out list5))
+                List<PrefixEntry> prefixesWithText;
+                if (!rt.PrefixesByText.TryGetValue(p.Pr, out prefixesWithText))
                 {
-                    list5 = new List<PrefixEntry>();
-                    rt.PrefixesByText[p.Pr] = list5;
+                    prefixesWithText = new List<PrefixEntry>();
+                    rt.PrefixesByText[p.Pr] = prefixesWithText;
                 }
-                list5.Add(p);
+                prefixesWithText.Add(p);
             }
 
             rt.BendratysOnlySet = new HashSet<string>();
@@ -167,13 +167,13 @@ namespace SpellChecker
             foreach (var vr in rt.VerbRequirements)
             {
                 if (vr == null) continue;
-                List<VerbRequirementEntry> l;
-                if (!rt.VerbRequirementsByVerb.TryGetValue(vr.VeiksmId, out l))
+                List<VerbRequirementEntry> requirementsOfVerb;
+                if (!rt.VerbRequirementsByVerb.TryGetValue(vr.VeiksmId, out requirementsOfVerb))
                 {
-                    l = new List<VerbRequirementEntry>();
-                    rt.VerbRequirementsByVerb[vr.VeiksmId] = l;
+                    requirementsOfVerb = new List<VerbRequirementEntry>();
+                    rt.VerbRequirementsByVerb[vr.VeiksmId] = requirementsOfVerb;
                 }
-                l.Add(vr);
+                requirementsOfVerb.Add(vr);
             }
 
             return rt;
