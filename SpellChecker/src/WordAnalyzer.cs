@@ -826,7 +826,7 @@ namespace SpellChecker
 
    List<KlausimasEntry> matches = new List<KlausimasEntry>();
 
-   List<KlausimasEntry> tmp;
+   List<KlausimasEntry> entriesForKey;
    string key;
 
    // exact keyword word with FId
@@ -834,28 +834,28 @@ namespace SpellChecker
          row.Id.ToString() + "|" +
          row.FId.ToString();
 
-   if (rt.KlausimaiByFnr.TryGetValue(key, out tmp))
-    matches.AddRange(tmp);
+   if (rt.KlausimaiByFnr.TryGetValue(key, out entriesForKey))
+    matches.AddRange(entriesForKey);
 
    // Id=0 with FId
    key = row.Fnr.ToString() + "|0|" +
          row.FId.ToString();
 
-   if (rt.KlausimaiByFnr.TryGetValue(key, out tmp))
-    matches.AddRange(tmp);
+   if (rt.KlausimaiByFnr.TryGetValue(key, out entriesForKey))
+    matches.AddRange(entriesForKey);
 
    // exact keyword word with FId=0
    key = row.Fnr.ToString() + "|" +
          row.Id.ToString() + "|0";
 
-   if (rt.KlausimaiByFnr.TryGetValue(key, out tmp))
-    matches.AddRange(tmp);
+   if (rt.KlausimaiByFnr.TryGetValue(key, out entriesForKey))
+    matches.AddRange(entriesForKey);
 
    // Id=0 and FId=0
    key = row.Fnr.ToString() + "|0|0";
 
-   if (rt.KlausimaiByFnr.TryGetValue(key, out tmp))
-    matches.AddRange(tmp);
+   if (rt.KlausimaiByFnr.TryGetValue(key, out entriesForKey))
+    matches.AddRange(entriesForKey);
 
    for (int i = 0; i < matches.Count; i++)
    {
