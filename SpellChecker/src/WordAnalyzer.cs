@@ -321,14 +321,12 @@ namespace SpellChecker
 
      string actualSuffix = word.Substring(
       word.Length - rule.Suffix.Length);
-     string actualStem = word.Substring(
-      0, word.Length - rule.Suffix.Length);
 
      WordMetadata synth = new WordMetadata();
      synth.OriginalWord = word;
      synth.Priesd = "";
      synth.PrNr = 105;
-     synth.Saknis = actualStem;
+     synth.Saknis = stem;
      synth.FId = paradigm.SyntheticFid;
      synth.Id = synthId;
      synth.Gal = actualSuffix;
