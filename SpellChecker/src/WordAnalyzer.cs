@@ -325,7 +325,7 @@ namespace SpellChecker
      WordMetadata synth = new WordMetadata();
      synth.OriginalWord = word;
      synth.Priesd = "";
-     synth.PrNr = 105;
+     synth.PrNr = VerbRequirementEntry.NoPrefixPrNr;
      synth.Saknis = stem;
      synth.FId = paradigm.SyntheticFid;
      synth.Id = synthId;
@@ -449,7 +449,7 @@ namespace SpellChecker
    word = word.Trim();
 
    // First: no prefix.
-   AddMatchesForWordPart(results, rt, word, "", 105, word);
+   AddMatchesForWordPart(results, rt, word, "", VerbRequirementEntry.NoPrefixPrNr, word);
 
    // Then: try known prefixes, excluding the no-prefix entry.
    for (int p = 0; p < rt.Prefixes.Count; p++)
@@ -458,7 +458,7 @@ namespace SpellChecker
     if (pr == null)
      continue;
 
-    if (pr.PrNr == 105)
+    if (pr.PrNr == VerbRequirementEntry.NoPrefixPrNr)
      continue;
 
     if (string.IsNullOrEmpty(pr.Pr))
@@ -878,14 +878,14 @@ namespace SpellChecker
   {
    // FId values above 200 outside the 800..899 band allow no prefix. FId 801..899 allows only
    // prefix numbers 53, 41, 222 or 105. FId exactly 800 passes both tests.
-   if ((r.PrNr != 105 && r.FId > 200 && (r.FId < 800 || r.FId >= 900))
+   if ((r.PrNr != VerbRequirementEntry.NoPrefixPrNr && r.FId > 200 && (r.FId < 800 || r.FId >= 900))
     || (r.FId > 800 && r.FId < 900 && r.PrNr != 53
-    && r.PrNr != 41 && r.PrNr != 222 && r.PrNr != 105))
+    && r.PrNr != 41 && r.PrNr != 222 && r.PrNr != VerbRequirementEntry.NoPrefixPrNr))
    {
     return false;
    }
 
-   if (r.Sangr == 1 && r.PrNr != 105)
+   if (r.Sangr == 1 && r.PrNr != VerbRequirementEntry.NoPrefixPrNr)
    {
     return false;
    }
@@ -974,7 +974,7 @@ namespace SpellChecker
     }
    }
 
-   if (r.PrNr == 105 && r.FId == 122 && string.Equals(r.Gal, "ėra", StringComparison.Ordinal))
+   if (r.PrNr == VerbRequirementEntry.NoPrefixPrNr && r.FId == 122 && string.Equals(r.Gal, "ėra", StringComparison.Ordinal))
     return false;
 
    if (r.PrNr == 232 || r.PrNr == 233 || r.PrNr == 234)
