@@ -375,8 +375,8 @@ namespace SpellChecker
             }
 
             var laikas = verbSource.Laikas();
-            var liep = verbSource.IsLiepiamoji();
-            var trj = verbSource.IsTariamoji();
+            var isLiepiamoji = verbSource.IsLiepiamoji();
+            var isTariamoji = verbSource.IsTariamoji();
             var forms = new List<string>();
 
             foreach (var entry in EnumerateRange(dict, 1, 85))
@@ -385,7 +385,7 @@ namespace SpellChecker
                 {
                     continue;
                 }
-                if (entry.Sangr != verbSource.Sangr || entry.IsLiepiamoji() != liep || entry.IsTariamoji() != trj)
+                if (entry.Sangr != verbSource.Sangr || entry.IsLiepiamoji() != isLiepiamoji || entry.IsTariamoji() != isTariamoji)
                 {
                     continue;
                 }
@@ -428,8 +428,8 @@ namespace SpellChecker
             }
 
             var laikas = verbSource.Laikas();
-            var liep = verbSource.IsLiepiamoji();
-            var trj = verbSource.IsTariamoji();
+            var isLiepiamoji = verbSource.IsLiepiamoji();
+            var isTariamoji = verbSource.IsTariamoji();
             var forms = new List<string>();
 
             foreach (var entry in EnumerateRange(dict, 3, 85))
@@ -441,18 +441,18 @@ namespace SpellChecker
 
                 // With a subject in person 1 and an imperative source verb, the tense and
                 // imperative checks are skipped, so forms of other moods can match.
-                bool imperativeException = subject.Asmenuote == 1 && liep;
+                bool imperativeException = subject.Asmenuote == 1 && isLiepiamoji;
                 if (!imperativeException && entry.Laikas() != laikas)
                 {
                     continue;
                 }
 
-                if (!imperativeException && entry.IsLiepiamoji() != liep)
+                if (!imperativeException && entry.IsLiepiamoji() != isLiepiamoji)
                 {
                     continue;
                 }
 
-                if (entry.IsTariamoji() != trj)
+                if (entry.IsTariamoji() != isTariamoji)
                 {
                     continue;
                 }
