@@ -654,9 +654,9 @@ namespace SpellChecker
             // Each feature agrees when either side is 0 (unknown) or both are equal; for gender, 3
             // also agrees with anything.
             bool dgs = adjective.Dgs == 0 || noun.Dgs == 0 || adjective.Dgs == noun.Dgs;
-            bool links = adjective.Linksnis == 0 || noun.Linksnis == 0 || adjective.Linksnis == noun.Linksnis;
+            bool linksnis = adjective.Linksnis == 0 || noun.Linksnis == 0 || adjective.Linksnis == noun.Linksnis;
             bool gim = adjective.Gim == 0 || noun.Gim == 0 || adjective.Gim == noun.Gim || adjective.Gim == 3 || noun.Gim == 3;
-            return dgs && links && gim;
+            return dgs && linksnis && gim;
         }
 
         /// <summary>
@@ -672,20 +672,20 @@ namespace SpellChecker
 
             // The typed word is preferred over the canonical one, so an inflected subject is
             // compared as typed.
-            var prono = subject.OriginalWord ?? subject.CanonicalWord ?? "";
-            if (string.Equals(prono, "aš", StringComparison.OrdinalIgnoreCase) || string.Equals(prono, "as", StringComparison.OrdinalIgnoreCase))
+            var subjectWord = subject.OriginalWord ?? subject.CanonicalWord ?? "";
+            if (string.Equals(subjectWord, "aš", StringComparison.OrdinalIgnoreCase) || string.Equals(subjectWord, "as", StringComparison.OrdinalIgnoreCase))
             {
                 return 1;
             }
-            if (string.Equals(prono, "tu", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(subjectWord, "tu", StringComparison.OrdinalIgnoreCase))
             {
                 return 2;
             }
-            if (string.Equals(prono, "mes", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(subjectWord, "mes", StringComparison.OrdinalIgnoreCase))
             {
                 return 4;
             }
-            if (string.Equals(prono, "jūs", StringComparison.OrdinalIgnoreCase) || string.Equals(prono, "jus", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(subjectWord, "jūs", StringComparison.OrdinalIgnoreCase) || string.Equals(subjectWord, "jus", StringComparison.OrdinalIgnoreCase))
             {
                 return 5;
             }
