@@ -30,7 +30,7 @@ namespace SpellChecker
 
         public bool SoftCapital;
 
-        public bool IsWihinQuote;
+        public bool IsWithinQuote;
 
         public WordContext WordContext;
 

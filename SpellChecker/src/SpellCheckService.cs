@@ -33,7 +33,7 @@ namespace SpellChecker
                 Input = input,
                 IsFirstInSentence = isFirstInSentence,
                 SoftCapital = softCapital,
-                IsWihinQuote = isWithinQuote
+                IsWithinQuote = isWithinQuote
             };
             response.WordContext = context;
 
