@@ -18,7 +18,7 @@ namespace SpellChecker.TextAnalysis
                 |
                 www\.
                 |
-                (?:[a-z0-9\-]+\.)+[a-z]{2,}   # <-- nauja dalis (domenai)
+                (?:[a-z0-9\-]+\.)+[a-z]{2,}   # (domenai)
             )
             [^\s<>()\[\]{}""']*",
                 RegexOptions.Compiled);
