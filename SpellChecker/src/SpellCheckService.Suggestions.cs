@@ -295,7 +295,7 @@ namespace SpellChecker
         /// One form anywhere in the sentence that answers "kas" with Dgs 2 and Gim 1 keeps every
         /// Fnr 449 form. Otherwise all of them are removed, even when that is a word's only form.
         /// </summary>
-        public void Process449(List<List<WordMetadata>> sentenceAnalyses)
+        public void ReduceSentenceFormsNeedingMasculinePluralSubject(List<List<WordMetadata>> sentenceAnalyses)
         {
             if (sentenceAnalyses == null)
             {

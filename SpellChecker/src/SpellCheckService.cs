@@ -631,7 +631,7 @@ namespace SpellChecker
             // analyses.
             ReduceSentenceFormsMotDgs(analysis.SentenceAnalyses);
             ReduceSentenceAfterPreposition(analysis.SentenceAnalyses);
-            Process449(analysis.SentenceAnalyses);
+            ReduceSentenceFormsNeedingMasculinePluralSubject(analysis.SentenceAnalyses);
             ProcessSauksm(analysis.SentenceAnalyses);
             DisambiguateSentenceAnalyses(tokens, analysis.SentenceAnalyses);
             analysis.SyntaxGraph = BuildSyntaxGraph(tokens, analysis);
