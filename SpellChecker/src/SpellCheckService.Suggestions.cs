@@ -202,10 +202,10 @@ namespace SpellChecker
                     // A form is removed only when both the Gim/Linksnis/Dgs test and the Fnr range
                     // test hold, and then only if some form of the next word falls in the Fid or
                     // Fnr range below.
-                    bool isGenitiveSingularNonNasal = form.Gim == 2 && form.Linksnis == 1 && form.Dgs == 2;
-                    bool isConjunctionClass = form.Fnr >= 800 && form.Fnr < 1000;
+                    bool isFeminineNominativePlural = form.Gim == 2 && form.Linksnis == 1 && form.Dgs == 2;
+                    bool isNounBand = form.Fnr >= FnrRanges.NounBandMin && form.Fnr < FnrRanges.NounBandMaxExclusive;
 
-                    if (!isGenitiveSingularNonNasal || !isConjunctionClass)
+                    if (!isFeminineNominativePlural || !isNounBand)
                     {
                         continue;
                     }
@@ -220,7 +220,7 @@ namespace SpellChecker
                     {
                         nextSupportsGenitiveSingular = true;
                     }
-                    else if (sentenceAnalyses[i + 1].Any(next => next.Fnr >= 551 && next.Fnr <= 594))
+                    else if (sentenceAnalyses[i + 1].Any(next => next.Fnr >= FnrRanges.NounExtraMin && next.Fnr <= FnrRanges.NounExtraMax))
                     {
                         nextSupportsGenitiveSingular = true;
                     }
