@@ -23,10 +23,10 @@ namespace SpellChecker
             // nominative noun, or one answering "kas", preferred before agreement is checked.
             if (direction > 0 && IsVerbalAdjectiveLike(modifierAnalysis))
             {
-                var acc = nounAnalyses.FirstOrDefault(a => IsNounLike(a) && (a.Linksnis == 1 || HasQuestion(a, "kas")));
-                if (acc != null)
+                var nominative = nounAnalyses.FirstOrDefault(a => IsNounLike(a) && (a.Linksnis == 1 || HasQuestion(a, "kas")));
+                if (nominative != null)
                 {
-                    return acc;
+                    return nominative;
                 }
             }
 
