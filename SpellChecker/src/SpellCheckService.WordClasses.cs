@@ -330,13 +330,13 @@ namespace SpellChecker
 
             // For user input, first try the word exactly as written.
             // Then try full lowercase as a recovery path for mixed/incorrect capitalization.
-            string trimmed = input.ToLowerInvariant();
+            string lowercased = input.ToLowerInvariant();
             // The lowercase retry runs only when lowercasing changes the word. The retry analyses
             // report the word as the user wrote it.
-            if (!string.Equals(trimmed, input, StringComparison.Ordinal))
+            if (!string.Equals(lowercased, input, StringComparison.Ordinal))
             {
-                analyses = WordAnalyzer.AnalyzeSingleWord(trimmed, _runtime);
-                filtered = FilterExactCaseAnalyses(trimmed, analyses, false);
+                analyses = WordAnalyzer.AnalyzeSingleWord(lowercased, _runtime);
+                filtered = FilterExactCaseAnalyses(lowercased, analyses, false);
                 if (filtered.Count > 0)
                 {
                     for (int i = 0; i < filtered.Count; i++)
@@ -834,7 +834,7 @@ namespace SpellChecker
                 return false;
             }
 
-            bool passedNominative = false;
+            bool skippedAccusative = false;
             // The search looks back at most five nodes and stops at the start of the graph. Any
             // non-word node, such as punctuation, ends it with false.
             for (int i = node.Index - 1; i >= 0 && i >= node.Index - 5; i--)
@@ -857,11 +857,11 @@ namespace SpellChecker
                 }
 
                 // skip a single accusative word between the instrumental and the verb
-                if (!passedNominative && left.Analyses.Any(a => a.Linksnis == 4))
+                if (!skippedAccusative && left.Analyses.Any(a => a.Linksnis == 4))
                 {
                     // Only one accusative word may be skipped on the way back to the verb; a
                     // second accusative ends the search with false.
-                    passedNominative = true;
+                    skippedAccusative = true;
                     continue;
                 }
 
