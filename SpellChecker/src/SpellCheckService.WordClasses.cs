@@ -505,27 +505,27 @@ namespace SpellChecker
 
         private static bool IsVerb(WordMetadata a)
         {
-            return a != null && a.Fnr <= 96;
+            return a != null && a.Fnr <= FnrRanges.VerbFamilyMax;
         }
 
         private static bool IsFiniteVerb(WordMetadata a)
         {
-            return a != null && a.Fnr >= 4 && a.Fnr <= 85;
+            return a != null && a.Fnr >= FnrRanges.FiniteVerbMin && a.Fnr <= FnrRanges.FiniteVerbMax;
         }
 
         private static bool IsInfinitive(WordMetadata a)
         {
-            return a != null && a.Fnr >= 1 && a.Fnr <= 3;
+            return a != null && a.Fnr >= FnrRanges.InfinitiveMin && a.Fnr <= FnrRanges.InfinitiveMax;
         }
 
         private static bool IsPadalyvisLike(WordMetadata a)
         {
-            return a != null && a.Fnr >= 86 && a.Fnr <= 96;
+            return a != null && a.Fnr >= FnrRanges.PadalyvisMin && a.Fnr <= FnrRanges.PadalyvisMax;
         }
 
         private static bool IsButiVerb(WordMetadata a)
         {
-            return a != null && a.Id == 1 && a.Fnr >= 4 && a.Fnr <= 85;
+            return a != null && a.Id == 1 && a.Fnr >= FnrRanges.FiniteVerbMin && a.Fnr <= FnrRanges.FiniteVerbMax;
         }
 
         private static bool IsPrepositionWord(WordMetadata a)
@@ -542,7 +542,7 @@ namespace SpellChecker
 
             // These Fnr values are excluded before any of the inclusive ranges below, so the
             // exclusion overrides them.
-            if (a.Fnr == 1440 || a.Fnr == 1444 || a.Fnr == 1414)
+            if (a.Fnr == FnrRanges.NounExclusion1 || a.Fnr == FnrRanges.NounExclusion2 || a.Fnr == FnrRanges.NounExclusion3)
             {
                 return false;
             }
@@ -557,33 +557,33 @@ namespace SpellChecker
                 return true;
             }
 
-            if (a.Fnr == 1412)
+            if (a.Fnr == FnrRanges.TaiUninflected)
             {
                 return true;
             }
 
-            if (a.Fnr >= 800 && a.Fnr < 1000)
+            if (a.Fnr >= FnrRanges.NounBandMin && a.Fnr < FnrRanges.NounBandMaxExclusive)
             {
                 return true;
             }
 
-            if (a.Fnr >= 1700 && a.Fnr <= 1813)
+            if (a.Fnr >= FnrRanges.NounRareMin && a.Fnr <= FnrRanges.NounRareMax)
             {
                 return true;
             }
 
             // In this Fnr range, only the non-nominative cases count as noun-like.
-            if (a.Fnr >= 98 && a.Fnr <= 394 && a.Linksnis >= 2 && a.Linksnis <= 6)
+            if (a.Fnr >= FnrRanges.VerbalAdjectiveAsNounMin && a.Fnr <= FnrRanges.VerbalAdjectiveAsNounMax && a.Linksnis >= 2 && a.Linksnis <= 6)
             {
                 return true;
             }
 
-            if (a.Fnr >= 551 && a.Fnr <= 594)
+            if (a.Fnr >= FnrRanges.NounExtraMin && a.Fnr <= FnrRanges.NounExtraMax)
             {
                 return true;
             }
 
-            if (a.Fnr >= 1827 && a.Fnr <= 1911)
+            if (a.Fnr >= FnrRanges.TasPronounFullMin && a.Fnr <= FnrRanges.TasPronounFullMax)
             {
                 return true;
             }
@@ -609,7 +609,7 @@ namespace SpellChecker
         // „Tūkstantis“, „milijonas“, „milijardas“ elgiasi kaip daiktavardžiai su skaitmeninėmis formomis.
         private static bool IsLargeNumberNoun(WordMetadata a)
         {
-            return a != null && (a.Fid == 1509 || a.Fid == 1510 || a.Fid == 1511);
+            return a != null && (a.Fid == FnrRanges.LargeNumberNounFidHundred || a.Fid == FnrRanges.LargeNumberNounFidThousand || a.Fid == FnrRanges.LargeNumberNounFidMillion);
         }
 
         private static bool IsAdjective(WordMetadata a)
@@ -629,12 +629,12 @@ namespace SpellChecker
                 return false;
             }
 
-            if ((a.Fnr >= 1000 && a.Fnr <= 1214) ||
-                (a.Fnr >= 201 && a.Fnr <= 514) ||
-                (a.Fnr >= 1300 && a.Fnr <= 1400 && (a.Fid >= 1501 && a.Fid <= 1506 || a.Fid == 1512)) ||
-                (a.Fnr >= 1827 && a.Fnr <= 1900) ||
-                (a.Fnr >= 3001 && a.Fnr <= 3013) ||
-                a.Fnr == 1617)
+            if ((a.Fnr >= FnrRanges.AdjectiveExtendedMin && a.Fnr <= FnrRanges.AdjectiveExtendedMax) ||
+                (a.Fnr >= FnrRanges.AdjectiveCoreMin && a.Fnr <= FnrRanges.AdjectiveCoreMax) ||
+                (a.Fnr >= FnrRanges.AdjectiveFidBandMin && a.Fnr <= FnrRanges.AdjectiveFidBandMax && (a.Fid >= FnrRanges.AdjectiveFidMin1 && a.Fid <= FnrRanges.AdjectiveFidMax1 || a.Fid == FnrRanges.AdjectiveFidValue2)) ||
+                (a.Fnr >= FnrRanges.TasPronounAdjectiveMin && a.Fnr <= FnrRanges.TasPronounAdjectiveMax) ||
+                (a.Fnr >= FnrRanges.AdjectiveRareMin && a.Fnr <= FnrRanges.AdjectiveRareMax) ||
+                a.Fnr == FnrRanges.AdjectiveSingle)
             {
                 return true;
             }
@@ -663,7 +663,7 @@ namespace SpellChecker
                 return false;
             }
 
-            return a.Fnr >= 1300 && a.Fnr <= 1311;
+            return a.Fnr >= FnrRanges.NumeralMin && a.Fnr <= FnrRanges.NumeralMax;
         }
 
         private static bool IsPotentialSubject(WordMetadata a)
@@ -684,7 +684,7 @@ namespace SpellChecker
                 return true;
             }
 
-            if (a.Fnr == 1412)
+            if (a.Fnr == FnrRanges.TaiUninflected)
             {
                 return true;
             }
