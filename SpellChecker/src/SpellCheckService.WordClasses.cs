@@ -784,10 +784,10 @@ namespace SpellChecker
                 .ToList();
 
             // Without a matching prefixed entry, fall back to the unprefixed, non-reflexive requirements.
-            if (matched.Count == 0 && sangr == 0 && lexicalPrNr != 105)
+            if (matched.Count == 0 && sangr == 0 && lexicalPrNr != VerbRequirementEntry.NoPrefixPrNr)
             {
                 matched = all
-                    .Where(r => r.PriesdId == 105 && r.Sangr == 0)
+                    .Where(r => r.PriesdId == VerbRequirementEntry.NoPrefixPrNr && r.Sangr == 0)
                     .OrderBy(r => r.Eile)
                     .ToList();
             }
