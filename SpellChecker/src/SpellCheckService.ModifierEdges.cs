@@ -237,14 +237,14 @@ namespace SpellChecker
             // Here a value of 0 in Linksnis, Dgs or Gim counts as unknown and matches anything. A
             // Gim of 3 matches any Gim.
             bool linksnisCompatible = modifier.Linksnis == 0 || noun.Linksnis == 0 || modifier.Linksnis == noun.Linksnis;
-            bool genderCompatible = modifier.Dgs == 0 || noun.Dgs == 0 || modifier.Dgs == noun.Dgs;
-            bool numberCompatible = modifier.Gim == 0 || noun.Gim == 0 || modifier.Gim == noun.Gim || modifier.Gim == 3 || noun.Gim == 3;
+            bool numberCompatible = modifier.Dgs == 0 || noun.Dgs == 0 || modifier.Dgs == noun.Dgs;
+            bool genderCompatible = modifier.Gim == 0 || noun.Gim == 0 || modifier.Gim == noun.Gim || modifier.Gim == 3 || noun.Gim == 3;
             // Example: full case, Dgs and Gim compatibility plus AdjectiveMatchesNoun gives
             // 40+25+25+25 = 115. A case clash alone gives -45+25+25 = 5, which is under the 55
             // threshold.
             if (linksnisCompatible) score += 40; else score -= 45;
-            if (genderCompatible) score += 25; else score -= 35;
             if (numberCompatible) score += 25; else score -= 35;
+            if (genderCompatible) score += 25; else score -= 35;
             if (AdjectiveMatchesNoun(modifier, noun, true, true)) score += 25;
             // A genitive match is rewarded twice, once here and once in ScoreModifierCandidate.
             if (IsGenitiveModifier(modifier) && IsGenitiveNominal(noun)) score += 18;
@@ -259,8 +259,8 @@ namespace SpellChecker
             if (modifier.Dgs != 1 || noun.Dgs != 2) return false;
             if (IsDeterminerLikeByLexemeId(modifier)) return false;
             bool caseOk = modifier.Linksnis == 0 || noun.Linksnis == 0 || modifier.Linksnis == noun.Linksnis;
-            bool numberOk = modifier.Gim == 0 || noun.Gim == 0 || modifier.Gim == noun.Gim || modifier.Gim == 3 || noun.Gim == 3;
-            if (!caseOk || !numberOk) return false;
+            bool genderOk = modifier.Gim == 0 || noun.Gim == 0 || modifier.Gim == noun.Gim || modifier.Gim == 3 || noun.Gim == 3;
+            if (!caseOk || !genderOk) return false;
             if (graph.Around(source.Index).Any(e => e.Type == SyntaxEdgeType.Coordination)) return true;
             return HasAdjacentCommaSeparatedAdjectiveSibling(source, graph);
         }
@@ -393,9 +393,9 @@ namespace SpellChecker
                 if (AdjectiveMatchesNoun(modifier, noun, true, true)) return true;
                 if (IsNumeralLike(modifier) && NumeralCanModifyNoun(modifier, noun)) return true;
                 bool linksnisCompatible = modifier.Linksnis == 0 || noun.Linksnis == 0 || modifier.Linksnis == noun.Linksnis || HasQuestion(noun, "ko");
-                bool numberCompatible = modifier.Gim == 0 || noun.Gim == 0 || modifier.Gim == noun.Gim || modifier.Gim == 3 || noun.Gim == 3;
-                bool genderCompatible = modifier.Dgs == 0 || noun.Dgs == 0 || modifier.Dgs == noun.Dgs;
-                if (linksnisCompatible && numberCompatible && genderCompatible) return true;
+                bool genderCompatible = modifier.Gim == 0 || noun.Gim == 0 || modifier.Gim == noun.Gim || modifier.Gim == 3 || noun.Gim == 3;
+                bool numberCompatible = modifier.Dgs == 0 || noun.Dgs == 0 || modifier.Dgs == noun.Dgs;
+                if (linksnisCompatible && genderCompatible && numberCompatible) return true;
             }
             return false;
         }
