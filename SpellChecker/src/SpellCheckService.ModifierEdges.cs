@@ -551,10 +551,10 @@ namespace SpellChecker
                     break;
                 }
                 if (_prepositionQuestions.ContainsKey(node.NormalizedText) || node.Analyses.Any(IsFiniteVerb)) break;
-                WordMetadata preposition = node.Analyses.FirstOrDefault(IsKaipPredicative);
-                if (preposition != null)
+                WordMetadata kaipPredicative = node.Analyses.FirstOrDefault(IsKaipPredicative);
+                if (kaipPredicative != null)
                 {
-                    return new EdgeCandidate { Type = SyntaxEdgeType.PredicateComplement, Source = node, Target = verb, SourceAnalysis = preposition, TargetAnalysis = verb.Analyses.FirstOrDefault(IsButiVerb), Score = 95 - Math.Min(i - verb.Index, 8), Reason = "copula kaip predicative complement" };
+                    return new EdgeCandidate { Type = SyntaxEdgeType.PredicateComplement, Source = node, Target = verb, SourceAnalysis = kaipPredicative, TargetAnalysis = verb.Analyses.FirstOrDefault(IsButiVerb), Score = 95 - Math.Min(i - verb.Index, 8), Reason = "copula kaip predicative complement" };
                 }
                 if (node.Analyses.Any(IsAdverbLike) || node.NormalizedText == "labai" || node.NormalizedText == "gana" || node.NormalizedText == "pakankamai" || node.NormalizedText == "itin" || node.NormalizedText == "pernelyg") continue;
                 // A noun before any kaip ends the search, because the predicate is then nominal.
