@@ -544,11 +544,11 @@ namespace SpellChecker
                 {
                     // Right after a form of "būti", a participle is predicative ("yra parašyta")
                     // and is not taken as a subject candidate.
-                    bool allowGenitiveFreeCandidate =
+                    bool predicativeParticipleAfterButi =
                         (i == verb.Index + 1 &&
                          verb.Analyses.Any(IsButiVerb) &&
                          candidate.Analyses.Any(IsVerbalAdjectiveLike));
-                    if (allowGenitiveFreeCandidate)
+                    if (predicativeParticipleAfterButi)
                     {
                     }
                     else
