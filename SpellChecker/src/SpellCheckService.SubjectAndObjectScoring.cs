@@ -88,7 +88,7 @@ namespace SpellChecker
         /// distance 2 gives 100 + 40 + 25 + 12 - 6 = 171. A prepositional object loses 100, which
         /// pushes it below almost any other candidate.
         /// </summary>
-        private SpellCheckService.EdgeCandidate ScoreSubjectCandidate(SyntaxNode verb, SyntaxNode subject, WordMetadata verbAnalysis, int direction, int distance, SyntaxGraph graph)
+        private EdgeCandidate ScoreSubjectCandidate(SyntaxNode verb, SyntaxNode subject, WordMetadata verbAnalysis, int direction, int distance, SyntaxGraph graph)
         {
             if (verb == null || subject == null || verbAnalysis == null)
                 return null;
@@ -129,7 +129,7 @@ namespace SpellChecker
             if (subject.Analyses.Any(IsObjectLike) && !subject.Analyses.Any(IsPotentialSubject))
                 score -= 45;
 
-            return new SpellCheckService.EdgeCandidate
+            return new EdgeCandidate
             {
                 Type = SyntaxEdgeType.Subject,
                 Source = verb,
@@ -414,7 +414,7 @@ namespace SpellChecker
 
             return _collectiveNotionalPluralSubjects.Contains(word);
         }
-        private SpellCheckService.EdgeCandidate ScorePredicateComplementCandidate(
+        private EdgeCandidate ScorePredicateComplementCandidate(
                     SyntaxGraph graph,
                     ClauseInfo clause,
                     SyntaxNode verb,
@@ -493,7 +493,7 @@ namespace SpellChecker
             if (HasObjectLikeBetween(graph, verb.Index, candidate.Index))
                 score -= 40;
 
-            return new SpellCheckService.EdgeCandidate
+            return new EdgeCandidate
             {
                 Type = SyntaxEdgeType.PredicateComplement,
                 Source = candidate,
@@ -504,7 +504,7 @@ namespace SpellChecker
                 Reason = verbIsCopula ? "copula predicate complement" : "subject-oriented predicate complement"
             };
         }
-        private SpellCheckService.EdgeCandidate FindObjectOrientedPredicateComplementCandidate(
+        private EdgeCandidate FindObjectOrientedPredicateComplementCandidate(
                     SyntaxGraph graph,
                     ClauseInfo clause,
                     SyntaxNode verb,
@@ -562,7 +562,7 @@ namespace SpellChecker
                         if (!genderMatch || !numberMatch)
                             continue;
 
-                        return new SpellCheckService.EdgeCandidate
+                        return new EdgeCandidate
                         {
                             Type = SyntaxEdgeType.PredicateComplement,
                             Source = candidate,
@@ -757,9 +757,9 @@ namespace SpellChecker
             return score;
         }
 
-        private List<SpellCheckService.EdgeCandidate> FindPredicateComplementCandidates(SyntaxGraph graph, ClauseInfo clause, SyntaxNode verb, SyntaxNode subject)
+        private List<EdgeCandidate> FindPredicateComplementCandidates(SyntaxGraph graph, ClauseInfo clause, SyntaxNode verb, SyntaxNode subject)
         {
-            var results = new List<SpellCheckService.EdgeCandidate>();
+            var results = new List<EdgeCandidate>();
             if (graph == null || clause == null || verb == null || subject == null)
                 return results;
 
