@@ -78,8 +78,8 @@ namespace SpellChecker
             // participle.
             return
                 a != null &&
-                a.Fnr >= 232 &&
-                a.Fnr <= 249 &&
+                a.Fnr >= FnrRanges.SubstantivizedParticipleNounMin &&
+                a.Fnr <= FnrRanges.SubstantivizedParticipleNounMax &&
                 a.Linksnis >= 1 &&
                 a.Linksnis <= 6;
         }
@@ -183,7 +183,7 @@ namespace SpellChecker
                 else
                     s -= 150;
 
-                if (subjectAnalysis.Fnr == 1412)
+                if (subjectAnalysis.Fnr == FnrRanges.TaiUninflected)
                     s += 35;
 
                 if (s > bestScore)
@@ -222,7 +222,7 @@ namespace SpellChecker
 
                 // The +100 for Fnr 1412 outweighs every other single bonus in this method, so such
                 // a reading wins unless it is disqualified.
-                if (s.Fnr == 1412)
+                if (s.Fnr == FnrRanges.TaiUninflected)
                     score += 100;
 
                 if (allowedGenitiveSubject)
