@@ -140,13 +140,13 @@ namespace SpellChecker
             if (IsAdverbLike(current))
             {
                 result.AppliedRules++;
-                WordMetadata extraNom;
-                List<int> cues;
+                WordMetadata extraNominative;
+                List<int> extraCases;
                 // An adverb reading is rejected when the same token also has a Linksnis 1 noun
                 // reading and the clause holds an extra nominative argument that this noun reading
                 // would fill.
                 if (node.Analyses.Any(a => IsNounLike(a) && a.Linksnis == 1) &&
-                    TryGetExtraNominativeArgument(node, graph, out extraNom, out cues))
+                    TryGetExtraNominativeArgument(node, graph, out extraNominative, out extraCases))
                 {
                     result.HardFail = true;
                     return result;
@@ -223,9 +223,9 @@ namespace SpellChecker
             // comma just before the word cancels that condition.
             bool prevIsNominalParticle = current.Fnr >= 515 && current.Fnr <= 520;
 
-            var prevNodeCheckVERB = graph.GetNode(node.Index - 1);
-            bool prevIsComma = prevNodeCheckVERB != null && !prevNodeCheckVERB.IsWord &&
-                               prevNodeCheckVERB.Token != null && prevNodeCheckVERB.Token.IsComma;
+            var prevNode = graph.GetNode(node.Index - 1);
+            bool prevIsComma = prevNode != null && !prevNode.IsWord &&
+                               prevNode.Token != null && prevNode.Token.IsComma;
 
             // Only readings with Linksnis 0 reach this check. It fails the reading only when every
             // Linksnis 1 reading of the same lexeme Id clashes with a nominative head to the left.
@@ -329,8 +329,8 @@ namespace SpellChecker
 
                 // The scan past the coordinator goes on only through words that have a Linksnis 2
                 // reading. Any other word stops it.
-                bool nonNominative = n.Analyses.Any(a => a != null && a.Linksnis == 2);
-                if (!nonNominative)
+                bool hasGenitiveReading = n.Analyses.Any(a => a != null && a.Linksnis == 2);
+                if (!hasGenitiveReading)
                     break;
             }
 
@@ -653,10 +653,10 @@ namespace SpellChecker
                 }
 
                 bool genitiveHead = p.Analyses.Any(a => IsNounLike(a) && a.Linksnis == 2);
-                bool temporalLocative = genitiveHead && IsGenitiveReachableToPrepositionObject(p, graph);
+                bool prepositionalGenitive = genitiveHead && IsGenitiveReachableToPrepositionObject(p, graph);
 
                 bool governedGenitive = false;
-                if (!temporalLocative && p.Analyses.Any(a =>
+                if (!prepositionalGenitive && p.Analyses.Any(a =>
                         (IsNounLike(a) || IsAdjective(a)) && a.Linksnis == 2))
                 {
                     governedGenitive = p.Index > 0 &&
@@ -669,7 +669,7 @@ namespace SpellChecker
 
                 bool partitiveQuantifier = p.Analyses.Any(IsNumeralLike) && IsReachableToPartitiveQuantifierToLeft(p, graph);
 
-                bool partitiveGenitive = temporalLocative || governedGenitive || partitiveQuantifier;
+                bool partitiveGenitive = prepositionalGenitive || governedGenitive || partitiveQuantifier;
 
                 // A noun with right-hand modifier, possessive, coordination or apposition edges is
                 // passed over. The scan then keeps looking further left for the antecedent.
