@@ -320,7 +320,7 @@ namespace SpellChecker
                 foreach (var noun in nouns)
                 {
                     bool sameCase = noun.Linksnis == current.Linksnis ||
-                                    HaveSameCaseQuestion(current, noun);
+                                    HaveSameCase(current, noun);
                     bool numberOk = current.Dgs == 0 || noun.Dgs == 0 || current.Dgs == noun.Dgs;
 
                     if (sameCase && numberOk)
@@ -337,7 +337,7 @@ namespace SpellChecker
             return false;
         }
 
-        private bool HaveSameCaseQuestion(WordMetadata current, WordMetadata noun)
+        private bool HaveSameCase(WordMetadata current, WordMetadata noun)
         {
             return noun.Linksnis == current.Linksnis;
         }
