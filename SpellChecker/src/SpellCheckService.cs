@@ -102,8 +102,7 @@ namespace SpellChecker
 
                     if (capitalAnalyses != null && capitalAnalyses.Count > 0)
                     {
-                        bool isLowerCaseEntry = capitalAnalyses.Any(a => a != null && a.Dgs == 2);
-                        bool shouldFallback = isLowerCaseEntry;
+                        bool shouldFallback = capitalAnalyses.Any(a => a != null && a.Dgs == 2);
 
                         if (shouldFallback)
                         {
