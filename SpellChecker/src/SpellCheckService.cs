@@ -505,11 +505,11 @@ namespace SpellChecker
         /// </summary>
         public HashSet<int> GetLexemeIds(string word)
         {
-            HashSet<int> linksnioNrIds = new HashSet<int>();
+            HashSet<int> lexemeIds = new HashSet<int>();
 
             if (string.IsNullOrWhiteSpace(word) || _runtime == null)
             {
-                return linksnioNrIds;
+                return lexemeIds;
             }
 
             List<string> variants = new List<string> { word };
@@ -528,13 +528,13 @@ namespace SpellChecker
                     {
                         if (metadata != null && metadata.Id >= 0)
                         {
-                            linksnioNrIds.Add(metadata.Id);
+                            lexemeIds.Add(metadata.Id);
                         }
                     }
                 }
             }
 
-            return linksnioNrIds;
+            return lexemeIds;
         }
 
         private static bool IsInhabitantDerivedNounForm(string input)
