@@ -241,12 +241,12 @@ namespace SpellChecker
             if (item == null || !item.HasFinite)
                 return false;
 
-            // hasVerbAnalysis is true when some analysis is not a finite verb, so there is an
+            // hasNonFiniteAnalysis is true when some analysis is not a finite verb, so there is an
             // alternative to keep. Without one, removing finite readings would empty the set.
-            bool hasVerbAnalysis =
+            bool hasNonFiniteAnalysis =
                 item.Analyses.Any(a => !IsFiniteVerb(a));
 
-            if (!hasVerbAnalysis)
+            if (!hasNonFiniteAnalysis)
                 return false;
 
             bool useFiniteVerb = false;
