@@ -1079,7 +1079,6 @@ namespace SpellChecker
                 if (token == null || IsHardBoundaryToken(token))
                     continue;
 
-                string word = NormalizeTokenText(token);
                 List<WordMetadata> analyses = GetAnalysesAt(analysesByToken, i);
 
                 if (analyses.Any(IsButiVerb) || analyses.Any(IsVerbalAdjectiveLike))
