@@ -480,9 +480,9 @@ namespace SpellChecker
             // "maža to" — "furthermore" (frozen adverbial).
             if (normalized == "maža")
             {
-                SyntaxNode maza = graph.GetNode(node.Index + 1);
-                if (maza != null && maza.IsWord &&
-                    string.Equals(maza.NormalizedText, "to", StringComparison.OrdinalIgnoreCase))
+                SyntaxNode toNode = graph.GetNode(node.Index + 1);
+                if (toNode != null && toNode.IsWord &&
+                    string.Equals(toNode.NormalizedText, "to", StringComparison.OrdinalIgnoreCase))
                 {
                     return true;
                 }
