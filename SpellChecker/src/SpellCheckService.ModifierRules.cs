@@ -15,18 +15,18 @@ namespace SpellChecker
             // Counted before any check, so a hard failure still shows up as an applied rule for
             // this analysis.
             result.AppliedRules++;
-            SyntaxNode matchingInstrumentalObjectNode;
+            SyntaxNode prepositionHeadNode;
             // The out value is not read here; only the yes or no answer matters, and a yes ends
             // the evaluation as a hard failure.
-            if (IsAdjectiveWithWrongCaseAfterPreposition(current, node, graph, out matchingInstrumentalObjectNode))
+            if (IsAdjectiveWithWrongCaseAfterPreposition(current, node, graph, out prepositionHeadNode))
             {
                 result.HardFail = true;
                 return;
             }
-            List<WordMetadata> matchingInfinitives;
+            List<WordMetadata> followingNouns;
             // As above, the out list is ignored; a numeral that disagrees with the noun after it
             // fails at once, before any rewarding rule can run.
-            if (IsNumeralDisagreeingWithFollowingNoun(current, node, graph, out matchingInfinitives))
+            if (IsNumeralDisagreeingWithFollowingNoun(current, node, graph, out followingNouns))
             {
                 result.HardFail = true;
                 return;
