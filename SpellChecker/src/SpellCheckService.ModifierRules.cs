@@ -84,8 +84,8 @@ namespace SpellChecker
                     // case this test does not fire.
                     if (IsNumeralLike(current) && current.Linksnis == 1 && current.Dgs == 2 && nextAfterLeadingDeterminer != null && nextAfterLeadingDeterminer.IsWord)
                     {
-                        List<WordMetadata> competingSameCaseNouns = nextAfterLeadingDeterminer.Analyses.Where(IsNounLike).ToList();
-                        if (competingSameCaseNouns.Count > 0 && competingSameCaseNouns.All(a => a.Linksnis == 4))
+                        List<WordMetadata> nextNounAnalyses = nextAfterLeadingDeterminer.Analyses.Where(IsNounLike).ToList();
+                        if (nextNounAnalyses.Count > 0 && nextNounAnalyses.All(a => a.Linksnis == 4))
                         {
                             result.HardFail = true;
                             return;
