@@ -256,10 +256,10 @@ if (IsCollectiveQuantityDeterminer(current))
                 }
                 // A participle right after a būti form whose Asmenuote is 1, 2, 4 or 5 is accepted
                 // as a compound predicate.
-                SyntaxNode previousForAsmenuoteData = graph.GetNode(node.Index - 1);
-                if (previousForAsmenuoteData != null &&
-                    previousForAsmenuoteData.IsWord &&
-                    previousForAsmenuoteData.Analyses.Any(a =>
+                SyntaxNode previous = graph.GetNode(node.Index - 1);
+                if (previous != null &&
+                    previous.IsWord &&
+                    previous.Analyses.Any(a =>
                         IsButiVerb(a) &&
                         (a.Asmenuote == 1 || a.Asmenuote == 2 || a.Asmenuote == 4 || a.Asmenuote == 5)))
                 {
@@ -321,10 +321,10 @@ if (IsCollectiveQuantityDeterminer(current))
             }
             if (current.Linksnis == 3)
             {
-                SyntaxNode nextForAudituoja = graph.GetNode(node.Index + 1);
-                if (nextForAudituoja != null &&
-                    nextForAudituoja.IsWord &&
-                    nextForAudituoja.Analyses.Any(IsPadalyvisLike))
+                SyntaxNode next = graph.GetNode(node.Index + 1);
+                if (next != null &&
+                    next.IsWord &&
+                    next.Analyses.Any(IsPadalyvisLike))
                 {
                     result.Score += 4;
                     return;
@@ -413,10 +413,10 @@ if (IsCollectiveQuantityDeterminer(current))
             if (current.Linksnis == 5)
             {
                 // An instrumental right after a participle of lexeme 53260 is accepted.
-                SyntaxNode previousForKvieciantis = graph.GetNode(node.Index - 1);
-                if (previousForKvieciantis != null &&
-                    previousForKvieciantis.IsWord &&
-                    previousForKvieciantis.Analyses.Any(a =>
+                SyntaxNode previous = graph.GetNode(node.Index - 1);
+                if (previous != null &&
+                    previous.IsWord &&
+                    previous.Analyses.Any(a =>
                         a.Id == 53260 && IsVerbalAdjectiveLike(a)))
                 {
                     result.Score += 5;
