@@ -332,17 +332,17 @@ if (IsCollectiveQuantityDeterminer(current))
             }
             // A tas form fails only when a same-case noun follows and disagrees; when no noun
             // follows it is accepted below as standing alone.
-            bool hardFailTasStandaloneNoNoun = false;
+            bool tasDisagreesWithNextNoun = false;
             if (IsTasPronounForm(current))
             {
-                SyntaxNode nextAfterPers = SkipPatsIntensifierToRight(node, graph);
-                WordMetadata nextNounAfterTas = nextAfterPers != null && nextAfterPers.IsWord
-                    ? nextAfterPers.Analyses.FirstOrDefault(a => IsNounLike(a) && a.Linksnis == current.Linksnis)
+                SyntaxNode nextAfterTas = SkipPatsIntensifierToRight(node, graph);
+                WordMetadata nextNounAfterTas = nextAfterTas != null && nextAfterTas.IsWord
+                    ? nextAfterTas.Analyses.FirstOrDefault(a => IsNounLike(a) && a.Linksnis == current.Linksnis)
                     : null;
-                hardFailTasStandaloneNoNoun = nextNounAfterTas != null && !AdjectiveMatchesNoun(current, nextNounAfterTas, true, true);
+                tasDisagreesWithNextNoun = nextNounAfterTas != null && !AdjectiveMatchesNoun(current, nextNounAfterTas, true, true);
             }
             if (CanUseSubstantivizedParticipleFallback(current, node, graph)
-                || (IsTasPronounForm(current) && !hardFailTasStandaloneNoNoun)
+                || (IsTasPronounForm(current) && !tasDisagreesWithNextNoun)
                 || IsRelativePronoun(current)
                 || CanUseSubstantivizedContrastiveAdjectiveFallback(current, node, graph)
                 || CanUseSubstantivizedObliqueAdjectiveFallback(current, node, graph))
