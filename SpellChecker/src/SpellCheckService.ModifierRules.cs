@@ -1017,13 +1017,13 @@ if (IsCollectiveQuantityDeterminer(current))
 
                 // Genitive nouns are skipped, since they are taken as dependents of the head and
                 // not the head. The first non-genitive noun reading is returned.
-                WordMetadata nominative = candidate.Analyses
+                WordMetadata nonGenitiveNoun = candidate.Analyses
                     .Where(IsNounLike)
                     .FirstOrDefault(a => !IsGenitiveNominal(a));
 
-                if (nominative != null)
+                if (nonGenitiveNoun != null)
                 {
-                    return nominative;
+                    return nonGenitiveNoun;
                 }
             }
 
