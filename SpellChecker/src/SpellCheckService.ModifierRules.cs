@@ -838,13 +838,7 @@ if (IsCollectiveQuantityDeterminer(current))
                 return null;
             }
 
-            WordMetadata previousHead = FindPrepositionObjectHeadToRight(previousPrep, graph, clause);
-            if (previousHead == null)
-            {
-                return null;
-            }
-
-            return previousHead;
+            return FindPrepositionObjectHeadToRight(previousPrep, graph, clause);
         }
 
         private SyntaxNode FindNearestPrepositionToLeftInSamePhrase(SyntaxNode node, SyntaxGraph graph, ClauseInfo clause)
