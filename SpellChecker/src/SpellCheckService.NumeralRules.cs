@@ -939,9 +939,9 @@ namespace SpellChecker
 
             // A large numeral that also reads as a noun may take other cases, so it is not
             // reported.
-            var isNumeralNouns = left.Analyses.Any(a => !IsNumeralLike(a) && IsNounLike(a));
+            var hasNounReading = left.Analyses.Any(a => !IsNumeralLike(a) && IsNounLike(a));
 
-            if (isNumeralNouns)
+            if (hasNounReading)
                 return false;
 
             return true;
