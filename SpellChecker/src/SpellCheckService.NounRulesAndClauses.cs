@@ -279,9 +279,9 @@ namespace SpellChecker
 				    bool verbAllowsGenitive =
 				        (objEdge.SourceAnalysis != null && AllowsGenitiveSubjectVerb(objEdge.SourceAnalysis)) || hasInfinitiveComplement;
 				
-				    // Despite its name, this is true whenever the object follows its governing
+				    // This is true whenever the object follows its governing
 				    // word.
-				    bool infinitiveAppearsLater =
+				    bool objectFollowsGoverningWord =
 				        objEdge.Target != null &&
 				        objEdge.Source != null &&
 				        objEdge.Target.Index > objEdge.Source.Index;
@@ -309,10 +309,10 @@ namespace SpellChecker
 					    objEdge.SourceAnalysis != null &&
 					    IsNegatedVerb(objEdge.SourceAnalysis) &&
 					    !verbAllowsGenitive &&
-					    infinitiveAppearsLater &&
+					    objectFollowsGoverningWord &&
 					    !verbLooksAuxiliaryOrPariticle;
 
-					if (infinitiveAppearsLater &&
+					if (objectFollowsGoverningWord &&
 					    !verbLooksAuxiliaryOrPariticle &&
 					    IsDirectArgumentOfVerb(objEdge.Source, node, graph) &&
 					    ViolatesVerbRequirements(current, objEdge.SourceAnalysis) &&
