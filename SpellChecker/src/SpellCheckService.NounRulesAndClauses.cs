@@ -301,7 +301,7 @@ namespace SpellChecker
 					         IsVerbalAdjectiveLike(a) ||
 					         IsPadalyvisLike(a)));
 			
-				    bool verbLooksAuxiliaryOrPariticle = prevLooksAuxiliary || nextLooksAuxiliary;
+				    bool verbLooksAuxiliaryOrParticiple = prevLooksAuxiliary || nextLooksAuxiliary;
 
 					// Negation normally requires a genitive object. The accusative is rejected
 					// only when nothing else explains it.
@@ -310,10 +310,10 @@ namespace SpellChecker
 					    IsNegatedVerb(objEdge.SourceAnalysis) &&
 					    !verbAllowsGenitive &&
 					    objectFollowsGoverningWord &&
-					    !verbLooksAuxiliaryOrPariticle;
+					    !verbLooksAuxiliaryOrParticiple;
 
 					if (objectFollowsGoverningWord &&
-					    !verbLooksAuxiliaryOrPariticle &&
+					    !verbLooksAuxiliaryOrParticiple &&
 					    IsDirectArgumentOfVerb(objEdge.Source, node, graph) &&
 					    ViolatesVerbRequirements(current, objEdge.SourceAnalysis) &&
 					    !IsNonArgumentOfVerbByContext(current, node, graph))
