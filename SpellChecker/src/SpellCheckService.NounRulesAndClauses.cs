@@ -732,7 +732,7 @@ private void PopulateFinitePredicatesForClause(SyntaxGraph graph, ClauseInfo cla
 				    List<SyntaxNode> candidates = clause.Nodes
 				        .Where(n => n != null && n.IsWord && n.Analyses.Any(IsFiniteVerb) &&
 				                    !n.Analyses.Any(IsAdverbLike) &&
-				                    !n.Analyses.Any(a => a.Fnr >= 3001 && a.Fnr <= 3013) && 
+				                    !n.Analyses.Any(a => a.Fnr >= FnrRanges.AdjectiveRareMin && a.Fnr <= FnrRanges.AdjectiveRareMax) && 
 				                    !_pronounPersons.ContainsKey(n.NormalizedText ?? "") &&
 				                    !_nonPredicatePossessivePronounTexts.Contains(n.NormalizedText ?? ""))
 				        .ToList();
