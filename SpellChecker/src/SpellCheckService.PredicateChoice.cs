@@ -6,10 +6,6 @@ namespace SpellChecker
 {
     public partial class SpellCheckService
     {
-        // ═════════════════════════════════════════════════════════════════════
-        // CLAUSE PROCESSING
-        // ═════════════════════════════════════════════════════════════════════
-
         // Ar konkrete fragmento vieta gali tapti subjektu.
         private bool HasPotentialSubjectCandidateNear(SyntaxGraph graph, ClauseInfo clause, SyntaxNode verb)
         {
