@@ -538,17 +538,17 @@ namespace SpellChecker
                     {
                         // A numeral followed by a genitive noun links the preposition to the noun
                         // with a fixed score of 90.
-                        SyntaxNode code = graph.GetNode(i + 1);
-                        WordMetadata codeGenitive = code != null && code.IsWord ? code.Analyses.FirstOrDefault(a => IsNounLike(a) && IsGenitiveNominal(a)) : null;
-                        if (codeGenitive != null)
+                        SyntaxNode nextNode = graph.GetNode(i + 1);
+                        WordMetadata nextGenitiveNoun = nextNode != null && nextNode.IsWord ? nextNode.Analyses.FirstOrDefault(a => IsNounLike(a) && IsGenitiveNominal(a)) : null;
+                        if (nextGenitiveNoun != null)
                         {
                             candidates.Add(new EdgeCandidate()
                             {
                                 Type = SyntaxEdgeType.PrepositionObject,
                                 Source = prep,
-                                Target = code,
+                                Target = nextNode,
                                 SourceAnalysis = prep.Analyses.FirstOrDefault(),
-                                TargetAnalysis = codeGenitive,
+                                TargetAnalysis = nextGenitiveNoun,
                                 Score = 90,
                                 Reason = "approximate quantity preposition complement"
                             });
