@@ -370,7 +370,6 @@ if (current.Linksnis == 1 &&
     return;
 }
 // When no rule matches, the score is left unchanged and HardFail stays unset.
-result.Score = result.Score;
 	        }
 
 		private bool HasCommaCoordinatedObjectSibling(SyntaxNode node, SyntaxGraph graph, WordMetadata current)
